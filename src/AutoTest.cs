@@ -218,7 +218,7 @@ namespace LorlaRia
             // Max(1, …) avoids a division by zero when no indoor spot is found. `house` is then
             // the world origin.
             var house = indoor.Aggregate(Vector3.zero, (a, p) => a + p) / Mathf.Max(1, indoor.Count);
-            gd.Mod.Value = NightMod.Fog;
+            gd.Mod.Value = NightMod.Neblina;
             yield return Wait(1f);
 
             // The house from the grounds, from a spot that sees it.
@@ -247,7 +247,7 @@ namespace LorlaRia
             yield return Place(me, spawns[0].position, spawns[0].eulerAngles.y);
             AimAt(me, gd.carriage.transform.position + Vector3.up * 1.6f);
             yield return Take("c02_sino", Bell(me, gd));
-            gd.Mod.Value = NightMod.None;
+            gd.Mod.Value = NightMod.Nenhum;
             // The Bell beat raises the night to 2, and the fog set for the opening shot is cleared
             // here. HearingMul is reset so that no chat effect from the bell carries into later
             // takes.

@@ -54,7 +54,7 @@ namespace LorlaRia
         float thunderUntil, nextLightning;
         int lastHour;
         public NetworkVariable<int> MirrorMask = new(0);   // bit i = portal i aberto esta noite
-        public NetworkVariable<Difficulty> Diff = new(Difficulty.Normal);
+        public NetworkVariable<Difficulty> Diff = new(Difficulty.Profissional);
         public NetworkVariable<bool> Endless = new(false);
         public NetworkVariable<int> HostLevel = new(1);
         public NetworkVariable<int> ContractA = new(-1), ContractB = new(-1);
@@ -854,7 +854,7 @@ namespace LorlaRia
         void BadaladaRpc(int hour)
         {
             Sfx.UI("badalada");
-            ScreenFX.Shake(0.15f);
+            ScreenFX.Shake(0.15f, 0.6f);
             Hud.Toast($"<size=120%>{(22 + hour) % 24}h</size>   A casa se mexe.");
         }
 

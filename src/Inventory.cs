@@ -54,7 +54,7 @@ namespace LorlaRia
         /// The total is clamped to 0–255 before the cast to byte, so it cannot wrap around, and a
         /// negative n can only bring it down to zero.
         /// </summary>
-        public void GiveServer(ToolId t, int n) { if (IsServer) counts[(int)t] = (byte)Mathf.Clamp(Has(t) + n, 0, 255); }
+        public void GiveServer(ToolId t, int n = 1) { if (IsServer) counts[(int)t] = (byte)Mathf.Clamp(Has(t) + n, 0, 255); }
         public bool ConsumeServer(ToolId t) { if (!IsServer || Has(t) == 0) return false; counts[(int)t]--; return true; }
         public void ResetServer() { if (IsServer) for (int i = 0; i < counts.Count; i++) counts[i] = 0; }
 
@@ -80,9 +80,9 @@ namespace LorlaRia
             // Tool keys only work while the cursor is locked, no HUD panel takes input, and the
             // cooldown has run out.
             var kb = Keyboard.current; if (kb == null || Cursor.lockState != CursorLockMode.Locked || Hud.BlocksInput || Time.time < nextUse) return;
-            ToolId? use = kb.gKey.wasPressedThisFrame ? ToolId.Salt
+            ToolId? use = kb.gKey.wasPressedThisFrame ? ToolId.Sal
                         : kb.qKey.wasPressedThisFrame ? ToolId.Camera
-                        : kb.tKey.wasPressedThisFrame ? ToolId.Bell : (ToolId?)null;
+                        : kb.tKey.wasPressedThisFrame ? ToolId.Sino : (ToolId?)null;
             if (use != null) Use((ToolId)use.Value);
         }
 

@@ -49,7 +49,7 @@ namespace LorlaRia
             // the return to the title.
             PlayerController.Local = null;
 
-            canvas = UIKit.Canvas("Menu").transform;
+            canvas = UIKit.Canvas("Menu", 0).transform;
 
             // Tela cheia, scale-crop: a arte NÃO é esticada. Sujeito à direita, céu à esquerda,
             // e um gradiente escuro sob o texto pra dar contraste.

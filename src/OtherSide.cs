@@ -18,7 +18,7 @@ namespace LorlaRia
 
         // (standing spot, facing, mirror transform) for every usable mirror.
         // The same entry serves both spaces, shifted by Offset.
-        public readonly List<(Vector3 pos, float ry, Transform t)> Mirrors = new();
+        public readonly List<(Vector3 pos, float yaw, Transform tf)> Mirrors = new();
         readonly List<Light> glows = new();
         /// <summary>
         /// One bit per mirror index. The start value of -1 differs from any mask the director can
@@ -112,8 +112,8 @@ namespace LorlaRia
                         var l = new GameObject("MirrorGlow").AddComponent<Light>();
                         l.type = LightType.Point; l.range = 4.5f; l.intensity = 2.6f;
                         l.color = new Color(.7f, .25f, 1f); l.shadows = LightShadows.None;
-                        l.transform.position = Mirrors[i].t.position + end
-                            + (Mirrors[i].pos - Mirrors[i].t.position).normalized * .5f;
+                        l.transform.position = Mirrors[i].tf.position + end
+                            + (Mirrors[i].pos - Mirrors[i].tf.position).normalized * .5f;
                         l.transform.SetParent(transform, true);
                         l.gameObject.AddComponent<Flicker>();
                         glows.Add(l);
@@ -184,7 +184,7 @@ namespace LorlaRia
                 var held = me.HeldRelic;
                 // The return stops the loop, so the size message replaces any mirror's prompt for
                 // this frame.
-                if (held && held.size >= RelicSize.Largo) { Hud.PromptOverride = "Grande demais para passar pelo espelho."; return; }
+                if (held && held.size >= RelicSize.G) { Hud.PromptOverride = "Grande demais para passar pelo espelho."; return; }
                 // The mirror you came in through does not take you back; you
                 // must use a DIFFERENT mirror to return.
                 if (there && i == cameFrom) { Hud.PromptOverride = "<i>Este espelho não te leva de volta. Ache outro.</i>"; return; }
@@ -217,9 +217,9 @@ namespace LorlaRia
             var held = me.HeldRelic;
             // The relic is moved first to 1 m in front of the arrival facing and 1.1 m up, so it
             // arrives together with the player.
-            if (held) held.Warp(dst + Quaternion.Euler(0, Mirrors[i].ry, 0) * Vector3.forward * 1f
+            if (held) held.Warp(dst + Quaternion.Euler(0, Mirrors[i].yaw, 0) * Vector3.forward * 1f
                 + Vector3.up * 1.1f);
-            me.TeleportRpc(dst, Mirrors[i].ry);
+            me.TeleportRpc(dst, Mirrors[i].yaw);
             ScreenFX.Glitch(0.9f); Sfx.UI("morwen_sussurro", 0.9f);
             if (toOther) Hud.Toast("<color=#b47cff>O Outro Lado.</color> Aqui ninguém de lá te ouve. " +
                 "Volte por <b>outro</b> espelho.");

@@ -356,7 +356,7 @@ namespace LorlaRia
             if (locked && haveCrowbar && !haveKey && kb.eKey.isPressed)
             {
                 pry += Time.deltaTime;
-                if (pry >= 2f) { pry = 0; ds.UnlockRpc(doorLook.index); }
+                if (pry >= 2f) { pry = 0; ds.UnlockRpc(doorLook.index, false); }
             }
             else pry = 0;
 
@@ -492,10 +492,11 @@ namespace LorlaRia
         }
 
         /// <summary>Server-only release of the held relic; clears the holding id and the relic's holder entry.</summary>
-        public void DropServer(bool throwIt, Vector3 handoffVel = default)
+        public void DropServer(bool throwIt = false, Vector3 handoffVel = default, bool applyFragility = true)
         {
             if (HoldingId.Value == 0) return;
             var r = HeldRelic;
+            if (r && !applyFragility) r.fragility = 0f;
             HoldingId.Value = 0;
             if (r) r.RemoveHolder(this,
                 throwIt ? (Quaternion.Euler(Pitch.Value, transform.eulerAngles.y, 0) * Vector3.forward) : Vector3.zero,
@@ -509,6 +510,10 @@ namespace LorlaRia
             if (action == 0) GameDirector.I?.FlickerRpc(pos, 8f, 2.5f);
             else DoorSystem.I?.SlamNearest(pos, 6f);
         }
+
+        // What the microphone recognised; the house decides on the server what it does with it.
+        [Rpc(SendTo.Server)]
+        public void VoiceRpc(VoiceEvt e, byte arg) => HouseReactions.I?.OnVoice(this, e, arg);
 
         [Rpc(SendTo.Owner)]
         public void TeleportRpc(Vector3 pos, float yawDeg)

@@ -55,7 +55,7 @@ namespace LorlaRia
             // With a leave button, VOLTAR shifts left by 190 so the two buttons sit side by side;
             // otherwise it is centred.
             UIKit.Button(panel, "VOLTAR", c, new Vector2(onLeave != null ? -190f : 0f, 55f),
-                new Vector2(340f, 76f), () => onClose(), hero: true);
+                new Vector2(340f, 76f), () => onClose(), primary: true);
             if (onLeave != null)
                 UIKit.Button(panel, "SAIR DA CASA", c, new Vector2(190f, 55f),
                     new Vector2(340f, 76f), () => onLeave(), false);

@@ -17,7 +17,12 @@ namespace LorlaRia
         public static string Login => PlayerPrefs.GetString("tw_login", "");
         public static string Token => PlayerPrefs.GetString("tw_access", "");
         public static bool LoggedIn => Login.Length > 0 && Token.Length > 0;
-        public static bool Configured => !string.IsNullOrEmpty(Net.SecretCfg.TwitchClientId);
+        public static bool Configured => !string.IsNullOrEmpty(Cfg.TwitchClientId);
+        // LORLARIA_TWITCH=http://127.0.0.1:8788 sends auth and chat to the local stand-in server
+        // (stubs/TwitchServer); unset keeps Twitch's own addresses.
+        static string Local => Environment.GetEnvironmentVariable("LORLARIA_TWITCH")?.TrimEnd('/');
+        internal static string At(string url) => string.IsNullOrEmpty(Local) ? url
+            : (url.StartsWith("wss:") ? "ws" + Local.Substring(4) : Local) + new Uri(url).PathAndQuery;
 
         /// Runs the full flow. onCode(code, url) fires so the UI can show it; the browser
         /// opens automatically. Returns true once signed in.
@@ -26,7 +31,7 @@ namespace LorlaRia
             // Step one of the device flow asks for a user code; the token endpoint below must be
             // sent the same client id and scopes.
             var (code, tok) = await Post("https://id.twitch.tv/oauth2/device",
-                "client_id=" + Net.SecretCfg.TwitchClientId + "&scopes=" + Uri.EscapeDataString(Scopes));
+                "client_id=" + Cfg.TwitchClientId + "&scopes=" + Uri.EscapeDataString(Scopes));
             if (code != 200) { Debug.LogWarning("Twitch device: " + tok); return false; }
             var dev = JsonUtility.FromJson<DeviceResp>(tok);
             onCode?.Invoke(dev.user_code, dev.verification_uri);
@@ -41,7 +46,7 @@ namespace LorlaRia
                 // interval does not poll every frame.
                 await Delay(Mathf.Max(1, dev.interval));
                 var (c, body) = await Post("https://id.twitch.tv/oauth2/token",
-                    "client_id=" + Net.SecretCfg.TwitchClientId + "&scopes=" + Uri.EscapeDataString(Scopes)
+                    "client_id=" + Cfg.TwitchClientId + "&scopes=" + Uri.EscapeDataString(Scopes)
                     + "&device_code=" + dev.device_code + "&grant_type=urn:ietf:params:oauth:grant-type:device_code");
                 if (c == 200)
                 {
@@ -70,7 +75,7 @@ namespace LorlaRia
             // cleared and the user has to sign in again.
             if (rt.Length == 0) { SignOut(); return false; }
             var (c, body) = await Post("https://id.twitch.tv/oauth2/token",
-                "client_id=" + Net.SecretCfg.TwitchClientId + "&grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(rt));
+                "client_id=" + Cfg.TwitchClientId + "&grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(rt));
             // A failed refresh also clears the login, which makes LoggedIn false for later
             // callers.
             if (c != 200) { SignOut(); return false; }
@@ -88,7 +93,7 @@ namespace LorlaRia
 
         static async Task<bool> Validate()
         {
-            using var req = UnityWebRequest.Get("https://id.twitch.tv/oauth2/validate");
+            using var req = UnityWebRequest.Get(At("https://id.twitch.tv/oauth2/validate"));
             req.SetRequestHeader("Authorization", "OAuth " + Token);
             await Send(req);
             if (req.responseCode != 200) return false;
@@ -103,7 +108,7 @@ namespace LorlaRia
 
         static async Task<(long, string)> Post(string url, string body)
         {
-            using var req = new UnityWebRequest(url, "POST");
+            using var req = new UnityWebRequest(At(url), "POST");
             req.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
             req.downloadHandler = new DownloadHandlerBuffer();
             req.SetRequestHeader("Content-Type", "application/x-www-form-urlencoded");
@@ -168,7 +173,7 @@ namespace LorlaRia
                 try
                 {
                     ws = new ClientWebSocket();
-                    await ws.ConnectAsync(new Uri("wss://irc-ws.chat.twitch.tv:443"), token);
+                    await ws.ConnectAsync(new Uri(TwitchAuth.At("wss://irc-ws.chat.twitch.tv:443")), token);
                     // The tags capability has to be requested before JOIN so that PRIVMSG lines
                     // carry display-name.
                     await Send("CAP REQ :twitch.tv/tags");

@@ -1,0 +1,18 @@
+// The host program: does Unity's part for the game. It registers the scenes and assets the game loads by
+// name, boots into the Menu scene (running the [RuntimeInitializeOnLoadMethod] methods as Unity does) and
+// runs the player loop in real time until Application.Quit. Command-line arguments reach the game as in a build.
+using UnityEngine;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            Scenes.Register();
+            Engine.Boot(typeof(LorlaRia.Session).Assembly, "Menu");
+            Engine.Run();
+            return 0;
+        }
+    }
+}

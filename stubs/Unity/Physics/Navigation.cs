@@ -1,0 +1,186 @@
+// Stand-in for UnityEngine.AI and Unity.AI.Navigation (Unity engine, AI Navigation package): a plain navmesh made of the
+// walkable tops of level colliders, straight paths, and agents that walk to their destination. No real pathfinder.
+using System;
+using System.Collections.Generic;
+using Unity.AI.Navigation;
+
+namespace UnityEngine.AI
+{
+    public struct NavMeshHit { public Vector3 position; public float distance; public bool hit; }
+
+    public class NavMeshData : Object
+    {
+        internal readonly List<Bounds> tops = new List<Bounds>();   // flat walkable rectangles, in the surface's frame
+        internal NavMeshSurface owner;                                 // copies of a gone surface's data drop out too
+    }
+
+    public struct NavMeshDataInstance
+    {
+        internal NavMesh.Area area;
+        public bool valid => area != null && NavMesh.areas.Contains(area);
+        public void Remove() => NavMesh.areas.Remove(area);
+    }
+
+    public sealed class NavMeshPath { public Vector3[] corners { get; internal set; } = new Vector3[0]; }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        internal const float OnMesh = 0.6f;   // how far a point may be from a walkable top and still count as on it
+        // Level geometry is whatever is not on the game's own layers (2 and 8-13: players, relics, monsters,
+        // ghosts, view model), as the game's Layers.Env mask says.
+        internal const int EnvLayers = ~((1 << 2) | (0x3F << 8));
+        internal class Area { public NavMeshData data; public readonly List<Bounds> tops = new List<Bounds>(); }
+        internal static readonly List<Area> areas = new List<Area>();
+
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData, Vector3 position, Quaternion rotation)
+        {
+            if (!navMeshData) return default;
+            var a = new Area { data = navMeshData };
+            foreach (var b in navMeshData.tops) a.tops.Add(Place(b, rotation, position));
+            areas.Add(a);
+            return new NavMeshDataInstance { area = a };
+        }
+
+        // A flat rectangle turned (about y) by r and moved by p.
+        internal static Bounds Place(Bounds b, Quaternion r, Vector3 p)
+        {
+            Vector3 ax = r * Vector3.right, az = r * Vector3.forward, e = b.extents;
+            return new Bounds(p + r * b.center, new Vector3(MathF.Abs(ax.x) * e.x + MathF.Abs(az.x) * e.z, 0, MathF.Abs(ax.z) * e.x + MathF.Abs(az.z) * e.z) * 2f);
+        }
+
+        static List<Area> Live()
+        {
+            areas.RemoveAll(a => !a.data || ((object)a.data.owner != null && !a.data.owner));
+            return areas;
+        }
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { distance = float.PositiveInfinity };
+            foreach (var a in Live())
+                foreach (var b in a.tops)
+                {
+                    var q = new Vector3(Mathf.Clamp(sourcePosition.x, b.center.x - b.extents.x, b.center.x + b.extents.x), b.center.y,
+                        Mathf.Clamp(sourcePosition.z, b.center.z - b.extents.z, b.center.z + b.extents.z));
+                    float d = Vector3.Distance(sourcePosition, q);
+                    if (d <= maxDistance && d < hit.distance) { hit.position = q; hit.distance = d; hit.hit = true; }
+                }
+            return hit.hit;
+        }
+
+        // The highest top right under p between p.y - down and p.y + up (agents climb steps this way).
+        internal static bool Ground(Vector3 p, float up, float down, out float y)
+        {
+            y = float.NegativeInfinity;
+            foreach (var a in Live())
+                foreach (var b in a.tops)
+                    if (MathF.Abs(p.x - b.center.x) <= b.extents.x && MathF.Abs(p.z - b.center.z) <= b.extents.z
+                        && b.center.y <= p.y + up && b.center.y >= p.y - down && b.center.y > y) y = b.center.y;
+            return y > float.NegativeInfinity;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            bool ok = SamplePosition(sourcePosition, out var a, OnMesh, areaMask) & SamplePosition(targetPosition, out var b, OnMesh, areaMask);
+            path.corners = ok ? new[] { a.position, b.position } : new Vector3[0];
+            return ok;
+        }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        static readonly List<NavMeshAgent> all = new List<NavMeshAgent>();
+        static NavMeshAgent() { Engine.AfterUpdate += StepAll; }
+        public NavMeshAgent() { all.Add(this); }
+        internal override void OnStubDestroy() { all.Remove(this); base.OnStubDestroy(); }
+
+        public float speed = 3.5f, angularSpeed = 120f, acceleration = 8f, stoppingDistance, radius = 0.5f, height = 2f;
+        public bool updateRotation = true;
+        Vector3 dest;
+        bool path;
+        public bool isStopped { get; set; }
+        public bool hasPath => path;
+        public Vector3 velocity { get; private set; }
+        public Vector3 destination { get => dest; set => SetDestination(value); }
+        public float remainingDistance => path ? Flat(dest - transform.position).magnitude : 0f;
+        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, NavMesh.OnMesh, NavMesh.AllAreas);
+
+        // The target snaps to the nearest walkable point within 2 m; the path is the straight line to it.
+        public bool SetDestination(Vector3 target)
+        {
+            if (!isOnNavMesh || !NavMesh.SamplePosition(target, out var h, 2f, NavMesh.AllAreas)) return false;
+            dest = h.position; path = true;
+            return true;
+        }
+        public bool Warp(Vector3 newPosition)
+        {
+            bool on = NavMesh.SamplePosition(newPosition, out var h, 1f, NavMesh.AllAreas);
+            transform.position = on ? h.position : newPosition;
+            path = false; velocity = Vector3.zero;
+            return on;
+        }
+        public void ResetPath() => path = false;
+
+        static void StepAll() { foreach (var a in all.ToArray()) if (a && a.isActiveAndEnabled) a.Tick(Time.deltaTime); }
+        void Tick(float dt)
+        {
+            velocity = Vector3.zero;
+            if (!path || isStopped || dt <= 0) return;
+            var p = transform.position; var to = Flat(dest - p); float dist = to.magnitude;
+            if (dist <= MathF.Max(stoppingDistance, 0.05f)) { path = false; return; }
+            var np = p + to / dist * MathF.Min(speed * dt, dist);
+            // Stay on the walkable tops: the highest one under the new spot within a step; over a small gap keep
+            // the height; never walk off into nothing.
+            if (NavMesh.Ground(np, 0.45f, NavMesh.OnMesh, out float y)) np.y = y;
+            else if (!NavMesh.SamplePosition(np, out _, NavMesh.OnMesh, NavMesh.AllAreas)) return;
+            transform.position = np; velocity = (np - p) / dt;
+            var dir = Flat(np - p);
+            if (updateRotation && dir.sqrMagnitude > 1e-8f)
+                transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(dir), angularSpeed * dt);
+        }
+        static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0, v.z);
+    }
+}
+
+namespace Unity.AI.Navigation
+{
+    using UnityEngine;
+    using UnityEngine.AI;
+
+    public enum CollectObjects { All = 0, Volume = 1, Children = 2 }
+    public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
+
+    public class NavMeshSurface : MonoBehaviour
+    {
+        public CollectObjects collectObjects = CollectObjects.All;
+        public NavMeshCollectGeometry useGeometry = NavMeshCollectGeometry.RenderMeshes;
+        [SerializeField] NavMeshData m_NavMeshData;
+        NavMeshDataInstance instance;
+        public NavMeshData navMeshData { get => m_NavMeshData; set => m_NavMeshData = value; }
+
+        // Bakes the tops of the collected solid level colliders (read from colliders whatever useGeometry says).
+        // Tops narrower than 0.8 m (wall caps, door leaves) are left out, as a bake eroded by the agent radius would.
+        public void BuildNavMesh()
+        {
+            var data = new NavMeshData { owner = this };
+            var cols = collectObjects == CollectObjects.Children ? GetComponentsInChildren<Collider>() : Physics.colliders.ToArray();
+            var inv = Quaternion.Inverse(transform.rotation);
+            foreach (var c in cols)
+            {
+                if (!c.Live || c.isTrigger || c is CharacterController || (NavMesh.EnvLayers & (1 << c.gameObject.layer)) == 0 || c.attachedRigidbody) continue;
+                var b = c.bounds;
+                if (b.extents.x < 0.4f || b.extents.z < 0.4f) continue;
+                var top = new Bounds(new Vector3(b.center.x, b.center.y + b.extents.y, b.center.z) - transform.position, new Vector3(b.extents.x, 0, b.extents.z) * 2f);
+                data.tops.Add(NavMesh.Place(top, inv, Vector3.zero));
+            }
+            RemoveData();
+            navMeshData = data;
+            if (isActiveAndEnabled) AddData();
+        }
+        void AddData() { if (navMeshData && !instance.valid) instance = NavMesh.AddNavMeshData(navMeshData, transform.position, transform.rotation); }
+        void RemoveData() => instance.Remove();
+        void OnEnable() => AddData();
+        void OnDisable() => RemoveData();
+    }
+}

@@ -1,0 +1,83 @@
+// Test helper: each test gets a fresh engine with PlayerPrefs and the session records in temp folders, the
+// host's own scene builders, and frame stepping through the stand-in's player loop.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Host;
+using LorlaRia;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public abstract class GameTest : IDisposable
+    {
+        protected readonly string Data = Path.Combine(Path.GetTempPath(), "lorlaria-test-" + Guid.NewGuid().ToString("N"));
+        Keyboard keyboard;
+
+        protected GameTest()
+        {
+            Directory.CreateDirectory(Data);
+            Environment.SetEnvironmentVariable("LORLARIA_DATA", Data);
+            Environment.SetEnvironmentVariable("LORLARIA_SESSIONS", Path.Combine(Data, "sessions"));
+            Engine.Reset();
+            Scenes.Register();
+        }
+
+        public virtual void Dispose()
+        {
+            Engine.Reset();
+            try { Directory.Delete(Data, true); } catch (IOException) { }
+        }
+
+        /// <summary>Boots as the host program does: the Menu scene, then the game's boot methods.</summary>
+        protected void Boot() { Engine.Boot(typeof(Session).Assembly, Session.MenuScene); Frames(2); }
+
+        protected static void Frames(int n, float dt = 1f / 30f) { for (int i = 0; i < n; i++) Engine.Step(dt); }
+
+        /// <summary>Steps frames until the condition holds, failing after the given game seconds.</summary>
+        protected static void Until(Func<bool> done, float seconds = 10f, float dt = 1f / 30f)
+        {
+            for (float t = 0; t < seconds; t += dt)
+            {
+                if (done()) return;
+                Engine.Step(dt);
+            }
+            Assert.True(done(), "condition not reached in " + seconds + " s");
+        }
+
+        protected static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "").Trim();
+
+        protected static Button FindButton(string label) =>
+            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
+                .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>(true).Any(t => Plain(t.text).StartsWith(label)));
+
+        protected static void Click(string label)
+        {
+            var b = FindButton(label);
+            Assert.True(b != null, "no button " + label);
+            b.onClick.Invoke();
+            Frames(2);
+        }
+
+        protected static bool Shows(string text) =>
+            UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Any(t => Plain(t.text).Contains(text));
+
+        /// <summary>Presses a key for one frame through the input stand-in, as AutoTest does.</summary>
+        protected void Press(Key key)
+        {
+            if (keyboard == null) { keyboard = InputSystem.AddDevice<Keyboard>(); keyboard.MakeCurrent(); }
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState(key));
+            Frames(1);
+            InputSystem.QueueStateEvent(keyboard, new KeyboardState());
+            Frames(1);
+        }
+    }
+}
