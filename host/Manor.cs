@@ -126,21 +126,26 @@ namespace Host
             var go = Prefabs.Child(parent, "Door", center - rot * Vector3.right * (DoorWidth / 2));
             go.transform.rotation = rot;
             var leaf = Prefabs.Child(go.transform, "Leaf", Vector3.zero);
-            Prefabs.Box(leaf, new Vector3(DoorWidth / 2, Height / 2 - .2f, 0), new Vector3(DoorWidth, Height - .4f, .08f));
+            // 2.2 m tall: its centre stands 1.1 m up, where the anomaly doors look for the floor beside it.
+            Prefabs.Box(leaf, new Vector3(DoorWidth / 2, 1.1f, 0), new Vector3(DoorWidth, 2.2f, .08f));
             Prefabs.Blank(leaf);
             return go.AddComponent<Door>();
         }
 
-        /// <summary>The carriage in the yard: the delivery zone, four spawns and the bell with its light.</summary>
+        /// <summary>The carriage in the yard: the delivery zone with four spawns, the coach and its bell with its light.</summary>
         static Carriage Carriage(Transform parent)
         {
             var go = Prefabs.Child(parent, "Carriage", new Vector3(5f, 0, -12f));
             var c = go.AddComponent<Carriage>();
-            c.zone = Prefabs.Box(Prefabs.Child(go.transform, "Zone", Vector3.zero), Vector3.up * 1.5f, new Vector3(4f, 3f, 4f), true);
+            c.zone = Prefabs.Box(Prefabs.Child(go.transform, "Zone", Vector3.zero), Vector3.up * 1.5f, new Vector3(5f, 3f, 4f), true);
+            // The spawns stand in the zone facing the coach box, near enough to ring the bell with E.
             c.spawns = new Transform[4];
-            for (int i = 0; i < 4; i++) c.spawns[i] = Spot(go.transform, "Spawn", new Vector3(-3f + 2f * i, 0.1f, -4f));
+            for (int i = 0; i < 4; i++) c.spawns[i] = Spot(go.transform, "Spawn", new Vector3(-1.8f + 1.2f * i, 0.1f, 0.5f));
+            var coach = Prefabs.Child(go.transform, "Coach", new Vector3(0, 0, 3f));
+            Prefabs.Box(coach, Vector3.up, new Vector3(5f, 2f, 1.6f));
+            Prefabs.Blank(coach);
             var marker = go.AddComponent<CarriageMarker>();
-            marker.bell = Spot(go.transform, "Bell", new Vector3(2.5f, 2f, 0));
+            marker.bell = Spot(go.transform, "Bell", new Vector3(0, 2.6f, 3f));
             marker.bellLight = Prefabs.Child(marker.bell, "BellLight", Vector3.zero).AddComponent<Light>();
             marker.bellLight.type = LightType.Point;
             return c;

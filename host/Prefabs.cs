@@ -102,7 +102,7 @@ namespace Host
             var go = Asset(name, Layers.Relic);
             var rb = go.AddComponent<Rigidbody>();
             Box(go, Vector3.up * extent.y * 0.5f, extent);
-            Blank(go);
+            Blank(Child(go.transform, "Visual", Vector3.zero));   // child 0: the look the diary borrows
             go.AddComponent<NetworkObject>();
             go.AddComponent<NetworkTransform>();
             var r = go.AddComponent<Relic>();
@@ -126,6 +126,9 @@ namespace Host
             Blank(body);
             var m = go.AddComponent<Monster>();
             m.kind = kind; m.displayName = MonsterNames[(int)kind];
+            // The inspector values the rules name: the butler sees far, the blind witch only hears.
+            if (kind == MonsterKind.Mordomo) m.sightRange = 20f;
+            if (kind == MonsterKind.Bruxa) { m.sightRange = 0f; m.hearing = 2f; }
             m.anim = body.AddComponent<Animator>();
             m.voice = go.AddComponent<AudioSource>();
             return m;
@@ -134,7 +137,7 @@ namespace Host
         static Pickup BuildKey()
         {
             var go = Asset("Key");
-            Box(go, Vector3.zero, new Vector3(.3f, .3f, .3f), true);
+            Box(go, Vector3.zero, new Vector3(.3f, .3f, .3f));   // solid: the interaction ray skips triggers
             Blank(go);
             go.AddComponent<NetworkObject>();
             return go.AddComponent<Pickup>();

@@ -10,6 +10,8 @@ namespace Host
     public static class Scenes
     {
         static bool registered;
+        static readonly string[] Narrator = { "graves_abertura", "graves_noite1", "graves_noite7", "graves_lua", "graves_tempestade",
+            "graves_cota_batida", "graves_cota_batida2", "graves_cota_perdida", "graves_cota_perdida2", "graves_morte", "graves_ninguem", "graves_vitoria", "graves_morwen" };
 
         /// <summary>Registers the scenes and the Resources once per process.</summary>
         public static void Register()
@@ -27,6 +29,8 @@ namespace Host
             Resources.Register("NetworkManager", nm);
             Resources.Register("CatacombKit", Prefabs.CatacombKit);
             Resources.Register("UI/Skin", ScriptableObject.CreateInstance<UISkin>());
+            // Silent placeholders for the narrator's lines: Sfx.Voice shows a subtitle only when it has a clip.
+            foreach (var id in Narrator) Resources.Register("Audio/" + id + "/" + id, AudioClip.Create(id, 44100, 1, 44100, false));
         }
 
         /// <summary>The title scene: a camera and the MainMenu that builds itself in code.</summary>

@@ -258,10 +258,10 @@ namespace LorlaRia
             if (d >= 0) { int e = line.IndexOf(';', d); user = line.Substring(d + 13, (e < 0 ? line.Length : e) - d - 13); }
             if (user.Length == 0)
             {
-                int bang = line.IndexOf('!'), colon = line.IndexOf(" :", StringComparison.Ordinal);
+                int bang = line.IndexOf('!'), colon = line.StartsWith(":") ? -1 : line.IndexOf(" :", StringComparison.Ordinal);
                 // When display-name is missing or empty, the nick is taken from the
-                // ":nick!user@host" prefix that comes after the tags.
-                if (bang > 0 && colon >= 0 && colon < bang) user = line.Substring(colon + 2, bang - colon - 2);
+                // ":nick!user@host" prefix that comes after the tags, or starts an untagged line.
+                if (bang > 0 && colon >= -1 && colon < bang) user = line.Substring(colon + 2, bang - colon - 2);
             }
             // The message text starts at the first " :" after the PRIVMSG command, so colons
             // inside tags are skipped.

@@ -27,18 +27,46 @@ namespace Tests
             Directory.CreateDirectory(Data);
             Environment.SetEnvironmentVariable("LORLARIA_DATA", Data);
             Environment.SetEnvironmentVariable("LORLARIA_SESSIONS", Path.Combine(Data, "sessions"));
+            // The LAN port 7777 gets a free port of its own, so test runs never take each other's.
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            Environment.SetEnvironmentVariable("LORLARIA_PORT", ((System.Net.IPEndPoint)port.LocalEndpoint).Port.ToString());
+            port.Stop();
             Engine.Reset();
             Scenes.Register();
         }
 
         public virtual void Dispose()
         {
+            // The game keeps its session and voice state in statics: leave as a player would.
+            if (VoiceChat.Active || Unity.Netcode.NetworkManager.Singleton && Unity.Netcode.NetworkManager.Singleton.IsListening)
+            {
+                Session.Leave();
+                Frames(10);
+            }
             Engine.Reset();
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 
         /// <summary>Boots as the host program does: the Menu scene, then the game's boot methods.</summary>
         protected void Boot() { Engine.Boot(typeof(Session).Assembly, Session.MenuScene); Frames(2); }
+
+        /// <summary>Hosts a local session from the menu, as the LAN path does, and waits for the player in the lobby.</summary>
+        protected PlayerController HostLocal()
+        {
+            Boot();
+            Session.HostLocal();
+            Until(() => PlayerController.Local != null && GameDirector.I != null);
+            return PlayerController.Local;
+        }
+
+        /// <summary>Rings the bell as the host and waits for the night to start and for the frame that shows its card.</summary>
+        protected static void StartNight()
+        {
+            GameDirector.I.BellRpc();
+            Until(() => GameDirector.I.CurPhase.Value == Phase.Night);
+            Frames(1);
+        }
 
         protected static void Frames(int n, float dt = 1f / 30f) { for (int i = 0; i < n; i++) Engine.Step(dt); }
 

@@ -20,6 +20,7 @@ public static class TwitchServer
     static readonly List<Client> clients = new();
     static string root;
     static int codeLife;
+    static HttpListener http;
 
     // dotnet run --project stubs/TwitchServer -- [port=8788] [code lifetime in seconds=1800]
     public static void Main(string[] args)
@@ -33,7 +34,7 @@ public static class TwitchServer
     public static void Start(int port, int codeSeconds = 1800)
     {
         root = $"http://127.0.0.1:{port}"; codeLife = codeSeconds;
-        var http = new HttpListener();
+        var http = TwitchServer.http = new HttpListener();
         http.Prefixes.Add(root + "/");
         http.Start();
         _ = Task.Run(async () => { while (true) { var ctx = await http.GetContextAsync(); _ = Task.Run(() => Serve(ctx)); } });
@@ -43,11 +44,19 @@ public static class TwitchServer
             while (true)
             {
                 await Task.Delay(PingEvery * 1000);
+                if (!http.IsListening) return;
                 foreach (var c in Snapshot())
                     if (!c.Ponged) { Console.WriteLine($"chat: {c.Nick} did not answer PING, dropped"); await Drop(c); }
                     else { c.Ponged = false; await Send(c, "PING :tmi.twitch.tv"); }
             }
         });
+    }
+
+    // Tests running it in-process stop it: the listener closes and every chat client is cut off.
+    public static void Stop()
+    {
+        http.Stop();
+        foreach (var c in Snapshot()) c.Ctx.Response.Abort();
     }
 
     static Client[] Snapshot() { lock (gate) return clients.ToArray(); }

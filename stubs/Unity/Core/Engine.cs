@@ -153,29 +153,27 @@ namespace UnityEngine
         }
 
         // ---- messages
-        sealed class Msgs { public readonly Dictionary<(string, int), MethodInfo> byName = new Dictionary<(string, int), MethodInfo>(); }
-        static readonly Dictionary<Type, Msgs> msgCache = new Dictionary<Type, Msgs>();
+        static readonly Dictionary<(Type, string, int), MethodInfo> msgCache = new Dictionary<(Type, string, int), MethodInfo>();
 
         static MethodInfo Find(Type type, string name, int args)
         {
-            if (!msgCache.TryGetValue(type, out var m)) msgCache[type] = m = new Msgs();
-            if (m.byName.TryGetValue((name, args), out var mi)) return mi;
+            if (msgCache.TryGetValue((type, name, args), out var mi)) return mi;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && mi == null; t = t.BaseType)
                 mi = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args);
-            return m.byName[(name, args)] = mi;
+            return msgCache[(type, name, args)] = mi;
         }
 
         // Calls a message if the object's type has it; an IEnumerator result starts as a coroutine.
         internal static void Message(Object target, string name, object arg = null, bool withArg = false)
         {
-            var mi = Find(target.GetType(), name, withArg ? 1 : 0);
-            if (mi == null && withArg) mi = Find(target.GetType(), name, 0);
+            var mi = withArg ? Find(target.GetType(), name, 1) : null;
+            var args = mi != null ? new[] { arg } : null;
+            mi ??= Find(target.GetType(), name, 0);
             if (mi == null) return;
             try
             {
-                var r = mi.Invoke(target, mi.GetParameters().Length == 1 ? new[] { arg } : null);
-                if (r is IEnumerator e && target is MonoBehaviour mb && mb.gameObject.activeInHierarchy) StartCoroutine(mb, e);
+                if (mi.Invoke(target, args) is IEnumerator e && target is MonoBehaviour mb && mb.gameObject.activeInHierarchy) StartCoroutine(mb, e);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }

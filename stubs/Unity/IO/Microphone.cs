@@ -12,6 +12,7 @@ namespace UnityEngine
         static long written;        // samples written since Start
         static float startTime;
         static int rate;
+        static string opened;       // the file the source was read from
         static bool looping, hooked;
 
         static string File => Environment.GetEnvironmentVariable(EnvVar);
@@ -21,11 +22,30 @@ namespace UnityEngine
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
             if (devices.Length == 0) return null;
-            source = StubAudio.Convert(StubAudio.ReadWav(File, out int fileRate, out int channels), channels, fileRate, frequency);
+            Open(frequency);
             clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
-            looping = loop; rate = frequency; written = 0; startTime = Time.realtimeSinceStartup;
+            looping = loop; written = 0;
             if (!hooked) { hooked = true; Engine.BeforeUpdate += Advance; }
             return clip;
+        }
+
+        // The device's clock: the file plays from its start at Start, or at the first level read.
+        static void Open(int frequency)
+        {
+            source = StubAudio.Convert(StubAudio.ReadWav(File, out int fileRate, out int channels), channels, fileRate, frequency);
+            rate = frequency; startTime = Time.realtimeSinceStartup; opened = File;
+        }
+
+        // Level of the last 512 samples the device heard, on the game's meter scale (RMS x 6): the Vivox self energy.
+        internal static double DeviceLevel()
+        {
+            if (devices.Length == 0) return 0;
+            if (source == null || opened != File) Open(16000);
+            if (source.Length == 0) return 0;
+            long at = (long)((Time.realtimeSinceStartup - startTime) * rate), n = source.Length;
+            double s = 0;
+            for (int i = 1; i <= 512; i++) { float v = source[((at - i) % n + n) % n]; s += v * v; }
+            return Math.Min(1, Math.Sqrt(s / 512) * 6);
         }
 
         public static int GetPosition(string deviceName)

@@ -13,7 +13,7 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         internal byte[] data;
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
+        public string text => data == null ? "" : System.Text.Encoding.UTF8.GetString(data);   // "" with no answer, as Unity
     }
     public class DownloadHandlerBuffer : DownloadHandler { }
 

@@ -5,9 +5,27 @@ using UnityEngine;
 
 namespace Unity.Netcode.Components
 {
+    // Owner-authoritative: the owner sends its pose 20 times a second; elsewhere the pose comes from the wire and a
+    // Rigidbody is kinematic, as NetworkRigidbody makes it.
     public class NetworkTransform : NetworkBehaviour
     {
         public bool Interpolate = true;
+        [NonSerialized] float nextSend;
+        [NonSerialized] Vector3 sentPos;
+        [NonSerialized] Quaternion sentRot;
+        [NonSerialized] bool authority = true;
+
+        void LateUpdate()
+        {
+            var wire = Wire.Active;
+            if (wire == null || !IsSpawned) return;
+            if (authority != IsOwner && GetComponent<Rigidbody>() is Rigidbody rb && rb) rb.isKinematic = !(authority = IsOwner);
+            if (!IsOwner || Time.unscaledTime < nextSend || transform.position == sentPos && transform.rotation == sentRot) return;
+            nextSend = Time.unscaledTime + 0.05f;
+            sentPos = transform.position; sentRot = transform.rotation;
+            wire.Pose(this);
+        }
+
         public void Teleport(Vector3 newPosition, Quaternion newRotation, Vector3 newScale)
         {
             transform.position = newPosition; transform.rotation = newRotation; transform.localScale = newScale;
@@ -26,11 +44,13 @@ namespace Unity.Netcode.Transports.UTP
         public void SetConnectionData(string ipv4Address, ushort port, string listenAddress = null)
             => ConnectionData = new ConnectionAddressData { Address = ipv4Address, Port = port, ServerListenAddress = listenAddress };
 
-        // Plug-in point for the loopback TCP wire (later step). In one process the host needs none; a client
-        // counts as started and stays unconnected until a wire connects it.
-        internal bool StartServer(NetworkManager nm) => true;
-        internal bool StartClient(NetworkManager nm) => true;
-        internal void Shutdown() { }
+        // TCP on the given address (loopback in practice). LORLARIA_PORT, when set, stands for the LAN port 7777,
+        // so test runs and a running game don't take each other's port.
+        ushort Port => ConnectionData.Port == 7777 && ushort.TryParse(Environment.GetEnvironmentVariable("LORLARIA_PORT"), out var p) ? p : ConnectionData.Port;
+        internal bool StartServer(NetworkManager nm) =>
+            Wire.Listen(nm, string.IsNullOrEmpty(ConnectionData.ServerListenAddress) ? ConnectionData.Address : ConnectionData.ServerListenAddress, Port);
+        internal bool StartClient(NetworkManager nm) { Wire.Connect(nm, ConnectionData.Address, Port); return true; }
+        internal void Shutdown() => Wire.Active?.Stop();
     }
 }
 

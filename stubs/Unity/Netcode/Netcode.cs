@@ -1,5 +1,6 @@
-// Stand-in for Unity.Netcode (Netcode for GameObjects): in-process host (server + local client), spawning, ownership,
-// client bookkeeping and callbacks, the network scene load, and [Rpc] methods that run as plain calls.
+// Stand-in for Unity.Netcode (Netcode for GameObjects): host (server + local client), spawning, ownership, client
+// bookkeeping and callbacks, the network scene load, and [Rpc] methods that run as plain calls in one process.
+// Across processes Wire.cs carries all of it over the transport.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -59,6 +60,8 @@ namespace Unity.Netcode
         bool Launch(bool server, bool client)
         {
             if (IsListening) { Debug.LogWarning("[Netcode] The NetworkManager is already running."); return false; }
+            // Clones carry their prefab's entry (a copied field), which is how a spawn names its prefab on the wire.
+            for (int i = 0; i < Prefabs.Count; i++) Prefabs[i].GetComponent<NetworkObject>().prefabId = i + 1;
             var t = GetComponent<UnityTransport>();
             if (t && !(server ? t.StartServer(this) : t.StartClient(this))) return false;
             IsServer = server; IsClient = client; IsListening = true; LocalClientId = ServerClientId;
@@ -94,13 +97,14 @@ namespace Unity.Netcode
             if (!IsListening) return;
             bool wasHost = IsHost, wasClient = IsClient;
             SceneManager.Cancel();
+            var t = GetComponent<UnityTransport>();
+            if (t) t.Shutdown();
+            Wire.Active?.Stop();   // also when the transport went first (everything destroyed at once)
             foreach (var no in SpawnManager.SpawnedObjects.Values.ToArray())
             {
                 no.Unspawn();
                 if (!no.sceneObject && no) Destroy(no.gameObject);
             }
-            var t = GetComponent<UnityTransport>();
-            if (t) t.Shutdown();
             clients.Clear(); clientIds.Clear();
             IsServer = IsClient = IsListening = IsConnectedClient = false;
             LocalClientId = 0;
@@ -110,13 +114,22 @@ namespace Unity.Netcode
         // In-scene placed NetworkObjects: every live, active, unspawned one not in `existing`, in creation order.
         internal void SpawnSceneObjects(HashSet<NetworkObject> existing)
         {
-            foreach (var no in NetworkObject.registry.ToArray())
-                if (no && !no.IsSpawned && no.gameObject.activeInHierarchy && (existing == null || !existing.Contains(no)))
-                {
-                    no.sceneObject = true;
-                    no.destroyWithScene = true;
-                    no.SpawnLocal(NetworkObject.nextId++, ServerClientId);
-                }
+            var found = SceneObjects(existing);
+            for (int i = 0; i < found.Count; i++)
+            {
+                found[i].sceneIndex = i;
+                found[i].destroyWithScene = true;
+                found[i].SpawnLocal(NetworkObject.nextId++, ServerClientId);
+                found[i].announced = true;
+            }
+        }
+
+        // A client finds the same objects by the same rule once it has built the scene.
+        internal static List<NetworkObject> SceneObjects(HashSet<NetworkObject> existing)
+        {
+            var found = NetworkObject.registry.Where(no => no && !no.IsSpawned && no.gameObject.activeInHierarchy && (existing == null || !existing.Contains(no))).ToList();
+            foreach (var no in found) no.sceneObject = true;
+            return found;
         }
 
         internal static void Guard(Action a)
@@ -143,6 +156,7 @@ namespace Unity.Netcode
             if (!nm.IsServer) { Debug.LogError("[Netcode] Only the server can load a network scene."); return; }
             if (pending == null) Scenes.sceneLoaded += Loaded;
             pending = sceneName; pendingMode = loadSceneMode;
+            Wire.Active?.Unsync();
             before = new HashSet<NetworkObject>(NetworkObject.registry);
             Scenes.LoadScene(sceneName);
         }
@@ -154,10 +168,13 @@ namespace Unity.Netcode
             Cancel();
             if (!nm || !nm.IsServer) return;
             nm.SpawnSceneObjects(old);
+            Wire.Active?.SceneLoaded(scene.name);
             var done = new List<ulong>(nm.ConnectedClientsIds);
             NetworkManager.Guard(() => OnLoadEventCompleted?.Invoke(scene.name, mode, done, new List<ulong>()));
             if (nm.IsClient) NetworkManager.Guard(() => OnSynchronizeComplete?.Invoke(nm.LocalClientId));
         }
+
+        internal void Synchronized(ulong clientId) => NetworkManager.Guard(() => OnSynchronizeComplete?.Invoke(clientId));
 
         internal void Cancel()
         {
@@ -174,8 +191,10 @@ namespace Unity.Netcode
         [field: NonSerialized] public ulong NetworkObjectId { get; internal set; }
         [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
         [field: NonSerialized] public bool IsSpawned { get; internal set; }
-        [NonSerialized] internal bool sceneObject, destroyWithScene, playerObject;
-        [NonSerialized] NetworkBehaviour[] spawnedBehaviours = new NetworkBehaviour[0];
+        [NonSerialized] internal bool sceneObject, destroyWithScene, playerObject, announced;   // announced: peers know it
+        [NonSerialized] internal int sceneIndex;
+        internal int prefabId;   // copied into clones: 1 + the prefab's entry in NetworkManager.Prefabs
+        [NonSerialized] internal NetworkBehaviour[] spawnedBehaviours = new NetworkBehaviour[0];
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => NetworkManager && OwnerClientId == NetworkManager.LocalClientId;
@@ -198,12 +217,10 @@ namespace Unity.Netcode
             if (!nm || !nm.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects.");
             if (IsSpawned) throw new InvalidOperationException($"'{name}' is already spawned.");
             destroyWithScene = withScene;
-            if (player)
-            {
-                playerObject = true;
-                if (nm.ConnectedClients.TryGetValue(owner, out var c)) c.PlayerObject = this;
-            }
+            playerObject = player;
             SpawnLocal(nextId++, owner);
+            Wire.Active?.Spawned(this);
+            announced = true;
         }
 
         // Marks the object spawned under `id` and runs OnNetworkSpawn (also the entry for spawns a server sends).
@@ -211,21 +228,31 @@ namespace Unity.Netcode
         {
             NetworkObjectId = id; OwnerClientId = owner; IsSpawned = true;
             NetworkManager.SpawnManager.SpawnedObjects[id] = this;
-            spawnedBehaviours = GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.NetworkObject == this).ToArray();
+            if (playerObject && NetworkManager.ConnectedClients.TryGetValue(owner, out var c)) c.PlayerObject = this;
+            Behaviours();
             foreach (var b in spawnedBehaviours) NetworkManager.Guard(b.OnNetworkSpawn);
+        }
+
+        // The behaviours (and their variables) in a fixed order, the same on every peer.
+        internal NetworkBehaviour[] Behaviours()
+        {
+            spawnedBehaviours = GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.NetworkObject == this).ToArray();
+            foreach (var b in spawnedBehaviours) b.FindVariables();
+            return spawnedBehaviours;
         }
 
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) { Debug.LogWarning($"[Netcode] '{name}' is not spawned."); return; }
-            Unspawn();
+            Unspawn(destroy);
             if (destroy) Destroy(gameObject);
         }
 
-        internal void Unspawn()
+        internal void Unspawn(bool destroy = true)
         {
             if (!IsSpawned) return;
-            IsSpawned = false;
+            if (announced) Wire.Active?.Despawned(this, destroy);
+            IsSpawned = announced = false;
             var nm = NetworkManager;
             if (nm)
             {
@@ -246,6 +273,7 @@ namespace Unity.Netcode
                 if (prev == me) NetworkManager.Guard(b.OnLostOwnership);
                 if (newOwnerClientId == me) NetworkManager.Guard(b.OnGainedOwnership);
             }
+            if (announced) Wire.Active?.OwnerChanged(this);
         }
 
         public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
@@ -273,15 +301,36 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => NetworkObject ? NetworkObject.NetworkObjectId : 0;
         public RpcTarget RpcTarget => RpcTarget.Shared;
 
+        [NonSerialized] internal NetworkVariableBase[] variables = new NetworkVariableBase[0];
+        static readonly Dictionary<Type, System.Reflection.FieldInfo[]> varFields = new Dictionary<Type, System.Reflection.FieldInfo[]>();
+
+        // This behaviour's NetworkVariables and NetworkLists, in declaration order; each learns where it lives.
+        internal void FindVariables()
+        {
+            var t = GetType();
+            if (!varFields.TryGetValue(t, out var fields))
+                varFields[t] = fields = t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                    .Where(f => typeof(NetworkVariableBase).IsAssignableFrom(f.FieldType)).OrderBy(f => f.MetadataToken).ToArray();
+            variables = fields.Select(f => (NetworkVariableBase)f.GetValue(this)).ToArray();
+            for (int i = 0; i < variables.Length; i++)
+                if (variables[i] != null) { variables[i].Behaviour = this; variables[i].Index = i; }
+        }
+
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }
         public virtual void OnGainedOwnership() { }
         public virtual void OnLostOwnership() { }
 
-        // Seam for cross-process RPCs: a post-compile weaver puts `if (__Intercept(this, "Name", args)) return;`
-        // at the top of each [Rpc] method. With no router installed (one process) every call runs locally.
+        // Netcode's IL step (stubs/RpcWeaver) puts `if (__Intercept(this, "Name", args)) return;` at the top of each
+        // [Rpc] method. With no router installed (one process) every call runs locally; `delivering` lets a call
+        // that arrived from a peer run its body.
         internal static Func<NetworkBehaviour, string, object[], bool> RpcRouter;
-        public static bool __Intercept(NetworkBehaviour target, string rpc, object[] args) => RpcRouter != null && RpcRouter(target, rpc, args);
+        internal static bool delivering;
+        public static bool __Intercept(NetworkBehaviour target, string rpc, object[] args)
+        {
+            if (delivering) { delivering = false; return false; }
+            return RpcRouter != null && RpcRouter(target, rpc, args);
+        }
     }
 
     public struct NetworkObjectReference
@@ -310,10 +359,14 @@ namespace Unity.Netcode
     {
         public readonly NetworkVariableReadPermission ReadPerm;
         public readonly NetworkVariableWritePermission WritePerm;
-        // Seam for cross-process sync: raised after every local change.
+        // Raised after every local change; the wire sends it on.
         internal static Action<NetworkVariableBase> Changed;
+        internal NetworkBehaviour Behaviour;
+        internal int Index;
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
         { ReadPerm = readPerm; WritePerm = writePerm; }
+        internal abstract void Write(System.IO.BinaryWriter w);
+        internal abstract void Read(System.IO.BinaryReader r, bool raise);   // raise: as a change, else a silent spawn value
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -336,6 +389,13 @@ namespace Unity.Netcode
                 Changed?.Invoke(this);
                 OnValueChanged?.Invoke(prev, value);
             }
+        }
+
+        internal override void Write(System.IO.BinaryWriter w) => Codec.Put(w, typeof(T), value);
+        internal override void Read(System.IO.BinaryReader r, bool raise)
+        {
+            var v = (T)Codec.Get(r, typeof(T));
+            if (raise) Value = v; else value = v;
         }
     }
 
@@ -367,6 +427,21 @@ namespace Unity.Netcode
         }
         public void Add(T item) { list.Add(item); Raise(NetworkListEvent<T>.EventType.Add, list.Count - 1, item, default); }
         public void Clear() { list.Clear(); Raise(NetworkListEvent<T>.EventType.Clear, 0, default, default); }
+
+        internal override void Write(System.IO.BinaryWriter w)
+        {
+            w.Write(list.Count);
+            foreach (var x in list) Codec.Put(w, typeof(T), x);
+        }
+        internal override void Read(System.IO.BinaryReader r, bool raise)
+        {
+            var items = new T[r.ReadInt32()];
+            for (int i = 0; i < items.Length; i++) items[i] = (T)Codec.Get(r, typeof(T));
+            if (!raise || items.Length < list.Count) { if (raise) Clear(); else list.Clear(); }
+            for (int i = 0; i < items.Length; i++)
+                if (i >= list.Count) { if (raise) Add(items[i]); else list.Add(items[i]); }
+                else this[i] = items[i];
+        }
 
         void Raise(NetworkListEvent<T>.EventType type, int index, T value, T prev)
         {

@@ -161,7 +161,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         static int ids;
-        internal readonly int id = ++ids;
+        [NonSerialized] internal readonly int id = ++ids;   // not copied by Instantiate: each clone is its own collider
         public bool enabled = true, isTrigger;
         public Collider() { Physics.colliders.Add(this); }
         internal override void OnStubDestroy() { Physics.colliders.Remove(this); base.OnStubDestroy(); }

@@ -126,7 +126,7 @@ namespace Unity.Services.Vivox
         public void MuteInputDevice() => IsInputDeviceMuted = true;
         public void UnmuteInputDevice() => IsInputDeviceMuted = false;
 
-        // The microphone stand-in reports the mic level here.
+        // Poll reports the microphone stand-in's level here each frame.
         internal static void FeedSelfEnergy(double energy)
         {
             foreach (var c in I.channels.Values)
@@ -141,6 +141,7 @@ namespace Unity.Services.Vivox
 
         void Poll()
         {
+            FeedSelfEnergy(IsInputDeviceMuted ? 0 : Microphone.DeviceLevel());   // a muted input sends nothing
             if (Environment.TickCount64 < nextPoll) return;
             nextPoll = Environment.TickCount64 + 1000;
             foreach (var c in channels.Keys.ToArray()) Sync(c);
