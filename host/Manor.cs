@@ -1,4 +1,4 @@
-// The Manor scene, built plainly in code: a yard, a house of four rooms on one floor (box colliders on the
+// The Manor scene, built plainly in code: a yard, a house of six rooms on one floor (box colliders on the
 // Env layers, doors, mirrors, lights), its copy for the Other Side at z+2000, the carriage with its zone,
 // spawns and bell, the spot lists, the boss altar, the directors, the HUD, the camera and the NavMeshSurface.
 using System.Collections.Generic;
@@ -13,8 +13,10 @@ namespace Host
 {
     public static class Manor
     {
-        // The house spans x 0..60, z 0..20; rooms split at x = 15, 30, 45; the ceiling is 3.2 m up.
-        const float Length = 60f, Depth = 20f, Height = 3.2f, Wall = 0.3f, DoorWidth = 1.6f;
+        // The house spans x 0..90, z 0..20; rooms split every 15 m; the ceiling is 3.2 m up. Six rooms give the
+        // trailer its seven far-apart spots.
+        const int Rooms = 6;
+        const float Length = Rooms * 15f, Depth = 20f, Height = 3.2f, Wall = 0.3f, DoorWidth = 1.6f;
 
         public static void Build()
         {
@@ -24,7 +26,7 @@ namespace Host
             Geometry(level.transform, Vector3.zero);
             Geometry(Prefabs.Child(scene.transform, "OtherSideCopy", Vector3.zero).transform, OtherSide.Offset);
             var doors = new List<Door> { MakeDoor(level.transform, new Vector3(5f, 0, 0), 0) };
-            for (int i = 1; i < 4; i++) doors.Add(MakeDoor(level.transform, new Vector3(i * 15f, 0, Depth / 2), 90));
+            for (int i = 1; i < Rooms; i++) doors.Add(MakeDoor(level.transform, new Vector3(i * 15f, 0, Depth / 2), 90));
             foreach (var x in new[] { 14.8f, 29.8f, 44.8f })
             {
                 var m = Prefabs.Child(level.transform, "Mirror", new Vector3(x, 1.6f, 4f));
@@ -32,7 +34,7 @@ namespace Host
                 Prefabs.Blank(m);
                 m.AddComponent<Mirror>();
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Rooms; i++)
             {
                 var l = Prefabs.Child(level.transform, "RoomLight", new Vector3(i * 15f + 7.5f, 2.9f, 10f)).AddComponent<Light>();
                 l.type = LightType.Point; l.range = 10f; l.intensity = 1.5f;
@@ -44,7 +46,7 @@ namespace Host
             var carriage = Carriage(scene.transform);
             var spots = Prefabs.Child(scene.transform, "Spots", Vector3.zero).transform;
             var relicSpots = new List<Transform>();
-            for (int room = 0; room < 4; room++)
+            for (int room = 0; room < Rooms; room++)
                 foreach (var (x, z) in new[] { (3f, 3f), (11f, 4f), (4f, 16f), (12f, 17f), (8f, 12f) })
                     relicSpots.Add(Spot(spots, "RelicSpot", new Vector3(room * 15f + x, 0, z)));
             var bigSpots = new[] { Spot(spots, "BigSpot", new Vector3(22f, 0, 6f)), Spot(spots, "BigSpot", new Vector3(38f, 0, 14f)) };
@@ -103,7 +105,7 @@ namespace Host
         /// <summary>The yard, the house shell and its inner walls, each doorway left open for a Door.</summary>
         static void Geometry(Transform root, Vector3 o)
         {
-            Slab(root, "Yard", o + new Vector3(-60, -1, -60), o + new Vector3(80, 0, 70));
+            Slab(root, "Yard", o + new Vector3(-60, -1, -60), o + new Vector3(Length + 20, 0, 70));
             Slab(root, "Ceiling", o + new Vector3(0, Height, 0), o + new Vector3(Length, Height + .2f, Depth));
             // Front wall, with the entrance at x 5.
             Slab(root, "WallFront", o + new Vector3(0, 0, -Wall), o + new Vector3(5 - DoorWidth / 2, Height, 0));
@@ -111,7 +113,7 @@ namespace Host
             Slab(root, "WallBack", o + new Vector3(0, 0, Depth), o + new Vector3(Length, Height, Depth + Wall));
             Slab(root, "WallLeft", o + new Vector3(-Wall, 0, 0), o + new Vector3(0, Height, Depth));
             Slab(root, "WallRight", o + new Vector3(Length, 0, 0), o + new Vector3(Length + Wall, Height, Depth));
-            for (int i = 1; i < 4; i++)
+            for (int i = 1; i < Rooms; i++)
             {
                 float x = i * 15f;
                 Slab(root, "WallInner", o + new Vector3(x - Wall / 2, 0, 0), o + new Vector3(x + Wall / 2, Height, Depth / 2 - DoorWidth / 2));

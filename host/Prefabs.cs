@@ -87,9 +87,13 @@ namespace Host
             light.type = LightType.Spot; light.range = 18f; light.intensity = 3f; light.spotAngle = 45f;
             lamp.AddComponent<FlashlightBeam>();
             var skins = Child(go.transform, "Skins", Vector3.zero);
-            var skin = Child(skins.transform, "Skin0", Vector3.zero);
-            Blank(skin);
-            skin.AddComponent<Animator>();
+            // Five cousins' looks (the trailer dresses copies in skins 0-4).
+            for (int i = 0; i < 5; i++)
+            {
+                var skin = Child(skins.transform, "Skin" + i, Vector3.zero);
+                Blank(skin);
+                skin.AddComponent<Animator>();
+            }
             var avatar = go.AddComponent<PlayerAvatar>();
             avatar.skinsRoot = skins.transform;
             var pc = go.AddComponent<PlayerController>();

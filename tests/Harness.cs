@@ -45,6 +45,9 @@ namespace Tests
                 Frames(10);
             }
             Engine.Reset();
+            // The chat's pranks are timestamps in game time, which restarts at 0 with the next test.
+            ChatMods.DiscoUntil = ChatMods.BlackoutUntil = ChatMods.InvertUntil = 0;
+            ChatMods.GravityMul = ChatMods.HearingMul = 1f;
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 

@@ -57,16 +57,18 @@ namespace Tests
         }
 
         [Fact]
-        public void BlankNameIsSavedAsPrimo()
+        public void HostingWithABlankNamePlaysAsPrimo()
         {
             Boot();
             Click("HOSPEDAR A LIVE");
             var field = Object.FindObjectsByType<TMPro.TMP_InputField>(FindObjectsSortMode.None)
                 .First(f => f.placeholder.GetComponent<TMPro.TMP_Text>().text == "Primo");
             field.text = "   ";
-            typeof(MainMenu).GetMethod("Save", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(Object.FindFirstObjectByType<MainMenu>(), null);
+            Click("COMEÇAR");
+            Until(() => PlayerController.Local != null);
             Assert.Equal("Primo", PlayerPrefs.GetString("name", ""));
+            Assert.Equal("Primo", PlayerController.Local.DisplayName.Value.ToString());
+            Assert.Equal(6, Session.Code.Length);
         }
 
         [Fact]

@@ -4,7 +4,6 @@
 using System.Linq;
 using LorlaRia;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using Xunit;
@@ -42,7 +41,9 @@ namespace Tests
             StartNight();
             Keys();
             Frames(2);
+            // A quiet house: no monsters and no anomalous doors unless a test brings them.
             foreach (var m in Monster.All.ToArray()) m.NetworkObject.Despawn(true);
+            for (int i = 0; i < DoorSystem.I.doors.Length; i++) DoorList("anomaly")[i] = false;
             if (at.HasValue) Tp(me, at.Value, yaw);
             return me;
         }
@@ -103,16 +104,16 @@ namespace Tests
         [Fact]
         public void FlashlightTogglesDrainsAndSwapsSpare()
         {
-            AutoTest.God = true;
             var me = Night();
+            foreach (var r in Relic.All.ToArray()) r.NetworkObject.Despawn(true);   // five minutes of physics we do not need
             Assert.True(me.FlashlightOn.Value);
             Tap(Key.F);
             Assert.False(me.FlashlightOn.Value);
             Tap(Key.F);
             Assert.True(me.FlashlightOn.Value);
-            Frames(60, 1f);
-            Assert.InRange(me.Battery, 0.75f, 0.85f);
-            Until(() => me.Battery <= 0, 250, 1f);
+            Frames(24, 2.5f);
+            Assert.InRange(me.Battery, 0.75f, 0.85f);   // 300 s of light
+            Until(() => me.Battery <= 0, 250, 2.5f);
             Frames(1);
             Assert.False(me.FlashlightOn.Value);
             Tap(Key.F);
@@ -187,7 +188,7 @@ namespace Tests
             me.AutoLook(0, 0); Frames(30);
             Assert.True(piano.transform.position.y > 0.3f, "one living player lifts the piano alone");
         }
-    
+
         // J17
         [Fact]
         public void ARelicDroppedInTheCarriageZoneIsDelivered()
@@ -232,12 +233,10 @@ namespace Tests
         {
             var me = Night(new Vector3(13.6f, 0, 10f), 90);
             var ds = DoorSystem.I;
-            for (int i = 0; i < 4; i++) DoorList("anomaly")[i] = false;
             Lock(1);
             Tap(Key.E); Frames(15);
             Assert.False(ds.IsOpen(1));
-            Physics.Raycast(me.head.position, me.head.forward, out var dbg, 2.6f, Layers.Interact, QueryTriggerInteraction.Ignore);
-            Assert.True(Shows("Trancada. Precisa de chave"), "prompt: " + string.Join("|", Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None).Where(t => t.name == "Dica").Select(t => t.text)) + " me " + me.transform.position + " fwd " + me.head.forward + " hit " + (dbg.collider ? dbg.collider.name + dbg.point : "none") + " locked " + ds.IsLocked(1));
+            Assert.True(Shows("Trancada. Precisa de chave"));
             // The key on the floor ahead: E takes it, E again opens the door with it.
             var key = Object.Instantiate(GameDirector.I.keyPrefab, new Vector3(14.4f, 0.6f, 10f), Quaternion.identity);
             key.NetworkObject.Spawn(true);
@@ -293,7 +292,7 @@ namespace Tests
             Tap(Key.R);
             Assert.True(Shows("Tem alguém aqui?"));
         }
-    
+
         /// <summary>A monster of that kind placed at pos facing yaw, as AutoTest stages one.</summary>
         static Monster Spawn(MonsterKind kind, Vector3 pos, float yaw, MState state = MState.Wander)
         {
@@ -330,7 +329,7 @@ namespace Tests
             Frames(10);
             Assert.Equal(MState.Dormant, armour.State.Value);
             Keys(Key.W, Key.LeftShift); Frames(4); Keys();
-            Assert.True(MState.Investigate == armour.State.Value, armour.State.Value + " " + armour.transform.position + " " + armour.transform.eulerAngles + " me " + me.transform.position);
+            Assert.Equal(MState.Investigate, armour.State.Value);
             armour.NetworkObject.Despawn(true);
             // The blind witch ignores steps and turns to a voice.
             var witch = Spawn(MonsterKind.Bruxa, new Vector3(26f, 0, 8f), 0);
@@ -503,9 +502,10 @@ namespace Tests
             for (int i = 0; i < 30; i++) { Frames(1); flickered |= lamp.intensity < bright * 0.2f; }
             Assert.True(flickered);
             var ds = DoorSystem.I;
+            Tp(me, new Vector3(14f, 1f, 12f), 90);
             bool wasOpen = ds.IsOpen(1);
             Tap(Key.Q);
-            Assert.Equal(wasOpen, ds.IsOpen(1));
+            Assert.Equal(wasOpen, ds.IsOpen(1));   // still cooling down
             // Nobody is left alive: the night ends, and the next one starts with everyone back.
             Until(() => GameDirector.I.CurPhase.Value == Phase.Recap, 8f);
             Tap(Key.Enter); Tap(Key.Enter);

@@ -181,7 +181,7 @@ namespace Tests
         [Fact]
         public void NormalizeMatchesWholeWordsWithoutAccentsOrCase()
         {
-            Assert.Equal(" voce ta ai qual o seu nome ", VoiceCommands.Normalize("VOCÊ tá aí?! Qual o seu NOME…"));
+            Assert.Equal(" voce ta ai tem alguem qual o seu nome ", VoiceCommands.Normalize("VOCÊ tá aí?! Tem ALGUÉM… Qual o seu nome"));
             Assert.Equal("", VoiceCommands.Normalize(null));
             var me = Night(new Vector3(12.8f, 0, 4f), 90);
             var arm = Armadura(new Vector3(7.5f, 0, 16f), 0);

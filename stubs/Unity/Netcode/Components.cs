@@ -19,7 +19,12 @@ namespace Unity.Netcode.Components
         {
             var wire = Wire.Active;
             if (wire == null || !IsSpawned) return;
-            if (authority != IsOwner && GetComponent<Rigidbody>() is Rigidbody rb && rb) rb.isKinematic = !(authority = IsOwner);
+            if (authority != IsOwner)
+            {
+                authority = IsOwner;
+                var rb = GetComponent<Rigidbody>();
+                if (rb) rb.isKinematic = !authority;
+            }
             if (!IsOwner || Time.unscaledTime < nextSend || transform.position == sentPos && transform.rotation == sentRot) return;
             nextSend = Time.unscaledTime + 0.05f;
             sentPos = transform.position; sentRot = transform.rotation;

@@ -23,6 +23,7 @@ namespace UnityEngine
         static HashSet<(int, int)> touching = new HashSet<(int, int)>(), touchingNow = new HashSet<(int, int)>();
         static readonly List<(GameObject go, Collision c)> outbox = new List<(GameObject, Collision)>();
         static readonly List<(Collider c, Bounds b)> scene = new List<(Collider, Bounds)>(), near = new List<(Collider, Bounds)>();
+        static bool sceneTaken;
         static Rigidbody() { Engine.AfterFixedUpdate += StepAll; }
         public Rigidbody() { all.Add(this); }
         internal override void OnStubDestroy() { all.Remove(this); base.OnStubDestroy(); }
@@ -91,8 +92,7 @@ namespace UnityEngine
             var bodies = all.FindAll(r => r && !r.isKinematic && r.gameObject && r.gameObject.activeInHierarchy);
             foreach (var r in all) if (r && r.isKinematic) r.accel = r.angAccel = Vector3.zero;
             if (bodies.Count == 0) { touching.Clear(); return; }
-            scene.Clear();   // world bounds of every solid collider, taken once per step
-            foreach (var c in Physics.colliders) if (c.Live && !c.isTrigger) scene.Add((c, c.bounds));
+            sceneTaken = false;
             foreach (var r in bodies) r.Step();
             (touching, touchingNow) = (touchingNow, touching); touchingNow.Clear();
             var mail = outbox.ToArray(); outbox.Clear();
@@ -104,6 +104,11 @@ namespace UnityEngine
             var t = transform; float dt = Time.fixedDeltaTime;
             if (asleep && linearVelocity == Vector3.zero && angularVelocity == Vector3.zero && accel == Vector3.zero && angAccel == Vector3.zero
                 && t.position == restPos && t.rotation == restRot) { touchingNow.UnionWith(contacts); return; }
+            if (!sceneTaken)   // world bounds of every solid collider, taken once per step, before the first body moves
+            {
+                scene.Clear(); sceneTaken = true;
+                foreach (var c in Physics.colliders) if (c.Live && !c.isTrigger) scene.Add((c, c.bounds));
+            }
             contacts.Clear();
             bool resting = false;
             var v = (linearVelocity + ((useGravity ? Physics.gravity : Vector3.zero) + accel) * dt) * Mathf.Clamp01(1f - linearDamping * dt);
