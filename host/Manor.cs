@@ -51,7 +51,8 @@ namespace Host
                     relicSpots.Add(Spot(spots, "RelicSpot", new Vector3(room * 15f + x, 0, z)));
             var bigSpots = new[] { Spot(spots, "BigSpot", new Vector3(22f, 0, 6f)), Spot(spots, "BigSpot", new Vector3(38f, 0, 14f)) };
             var monsterSpots = new List<Transform>();
-            foreach (var (x, z) in new[] { (36f, 5f), (41f, 15f), (50f, 4f), (56f, 16f), (52f, 10f), (33f, 12f) })
+            // Two in the front rooms, within reach of the yard before the house (the chat's !possuir looks 9-18 m out).
+            foreach (var (x, z) in new[] { (36f, 5f), (41f, 15f), (50f, 4f), (56f, 16f), (52f, 10f), (33f, 12f), (8f, 9f), (20f, 14f) })
                 monsterSpots.Add(Spot(spots, "MonsterSpot", new Vector3(x, 0, z)));
             var outdoor = new[] { Spot(spots, "Outdoor", new Vector3(-35f, 0, 35f)), Spot(spots, "Outdoor", new Vector3(50f, 0, 45f)),
                 Spot(spots, "Outdoor", new Vector3(-40f, 0, -45f)), Spot(spots, "Outdoor", new Vector3(55f, 0, -40f)) };

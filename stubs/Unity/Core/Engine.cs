@@ -74,7 +74,8 @@ namespace UnityEngine
                 Step((float)Math.Min(now - last, 0.25));
                 last = now;
                 double spare = 1 / 60.0 - (clock.Elapsed.TotalSeconds - now);
-                if (spare > 0 && Time.captureFramerate <= 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
+                // Frames stay paced at 60 a second (as vsync does) even when captureFramerate fixes the game step.
+                if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
             }
             DestroyAll(false);
         }
