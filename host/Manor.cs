@@ -27,7 +27,8 @@ namespace Host
             Geometry(Prefabs.Child(scene.transform, "OtherSideCopy", Vector3.zero).transform, OtherSide.Offset);
             var doors = new List<Door> { MakeDoor(level.transform, new Vector3(5f, 0, 0), 0) };
             for (int i = 1; i < Rooms; i++) doors.Add(MakeDoor(level.transform, new Vector3(i * 15f, 0, Depth / 2), 90));
-            foreach (var x in new[] { 14.8f, 29.8f, 44.8f })
+            // Four mirrors: a night opens three, so one stays closed (the cine films Morwen's name in a closed one).
+            foreach (var x in new[] { 14.8f, 29.8f, 44.8f, 59.8f })
             {
                 var m = Prefabs.Child(level.transform, "Mirror", new Vector3(x, 1.6f, 4f));
                 m.transform.rotation = Quaternion.Euler(0, -90, 0);

@@ -156,9 +156,10 @@ namespace Host
             var ceiling = Asset("CatCeiling"); Box(ceiling, new Vector3(-c / 2, .1f, c / 2), new Vector3(c, .2f, c));
             var wall = Asset("CatWall"); Box(wall, new Vector3(-c / 2, c / 2, 0), new Vector3(c, c, .3f));
             var frame = Asset("CatDoorFrame");
-            Box(frame, new Vector3(-c + .9f, c / 2, 0), new Vector3(1.8f, c, .3f));
-            Box(frame, new Vector3(-.9f, c / 2, 0), new Vector3(1.8f, c, .3f));
-            Box(frame, new Vector3(-c / 2, c - .7f, 0), new Vector3(1.4f, 1.4f, .3f));
+            // A 2 m arch: room for a carried relic to follow its holder through.
+            Box(frame, new Vector3(-c + .75f, c / 2, 0), new Vector3(1.5f, c, .3f));
+            Box(frame, new Vector3(-.75f, c / 2, 0), new Vector3(1.5f, c, .3f));
+            Box(frame, new Vector3(-c / 2, c - .7f, 0), new Vector3(2f, 1.4f, .3f));
             var stairs = Asset("CatStairs"); Box(stairs, new Vector3(c / 2, -.1f, .5f), new Vector3(c, .2f, 1f));
             var exitDoor = Asset("CatExitDoor"); Blank(exitDoor);
             var torch = Asset("CatTorch"); Blank(torch);

@@ -1057,8 +1057,9 @@ namespace LorlaRia
         IEnumerator Grab(PlayerController me, Relic r)
         {
             var c = Center(r);
-            // Stand 1.4 m from the relic, then look at it before grabbing.
-            var feet = NavPoint(c - Quaternion.Euler(0, OpenYaw(c), 0) * Vector3.forward * 1.4f, 2);
+            // Stand 1.4 m from the relic on its most open side (a relic against a wall has the wall behind it),
+            // then look at it before grabbing.
+            var feet = NavPoint(c + Quaternion.Euler(0, OpenYaw(c), 0) * Vector3.forward * 1.4f, 2);
             yield return Tp(me, feet, 0, 0.6f);
             // The aim is held for ten frames so the look reaches the game before the click.
             for (int i = 0; i < 10; i++) { Look(me, Center(r)); yield return null; }

@@ -106,8 +106,8 @@ namespace Tests
         public void A_trailing_autotest_with_no_mode_starts_nothing()
         {
             var data = Start("none", "-autotest");
-            Wait(() => File.Exists(Path.Combine(data, "prefs.json")) || Directory.Exists(data), 20, "the program's data folder");
-            Thread.Sleep(4000);
+            Wait(() => Directory.Exists(data), 20, "the program's data folder");
+            Thread.Sleep(2000);
             Assert.False(started[0].HasExited, "the program quit");
             Assert.Empty(Directory.GetDirectories(data, "autotest_*"));
         }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.AI and Unity.AI.Navigation (Unity engine, AI Navigation package): a plain navmesh made of the
-// walkable tops of level colliders, straight paths, and agents that walk to their destination. No real pathfinder.
+// walkable tops of level colliders, paths round the walls on a plain grid, and agents that walk straight to their destination.
 using System;
 using System.Collections.Generic;
 using Unity.AI.Navigation;
@@ -83,8 +83,72 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             bool ok = SamplePosition(sourcePosition, out var a, OnMesh, areaMask) & SamplePosition(targetPosition, out var b, OnMesh, areaMask);
-            path.corners = ok ? new[] { a.position, b.position } : new Vector3[0];
+            path.corners = ok ? Route(a.position, b.position) ?? new[] { a.position, b.position } : new Vector3[0];
             return ok;
+        }
+
+        // A plain way round the walls on one floor (so what a walker carries goes through the doorways): a search over
+        // 0.5 m cells that keep 0.5 m from level colliders between knee and head height, then the corners where the
+        // line of sight breaks. Null (a straight path) when the line is clear, the ends are on different floors or no
+        // way is found.
+        static Vector3[] Route(Vector3 a, Vector3 b)
+        {
+            const float Cell = 0.5f, Room = 0.5f, Margin = 12f;
+            if (MathF.Abs(a.y - b.y) > 0.6f) return null;
+            float lo = MathF.Min(a.y, b.y) + 0.3f, hi = MathF.Max(a.y, b.y) + 1.8f;
+            float x0 = MathF.Min(a.x, b.x) - Margin, z0 = MathF.Min(a.z, b.z) - Margin;
+            int nx = (int)((MathF.Abs(a.x - b.x) + 2 * Margin) / Cell) + 1, nz = (int)((MathF.Abs(a.z - b.z) + 2 * Margin) / Cell) + 1;
+            var walls = new List<(Vector3 min, Vector3 max)>();
+            foreach (var c in Physics.colliders)
+            {
+                if (!c.Live || c.isTrigger || (EnvLayers & (1 << c.gameObject.layer)) == 0) continue;
+                var w = (min: Physics.Min(c.bounds), max: Physics.Max(c.bounds));
+                if (w.max.y > lo && w.min.y < hi && w.max.x > x0 - Room && w.min.x < x0 + nx * Cell + Room
+                    && w.max.z > z0 - Room && w.min.z < z0 + nz * Cell + Room) walls.Add(w);
+            }
+            // Within a metre of either end the walls may come closer (a walker starts and stops at walls too).
+            bool Free(float x, float z)
+            {
+                if (!Ground(new Vector3(x, a.y, z), 0.6f, 0.6f, out _)) return false;
+                float r = (x - a.x) * (x - a.x) + (z - a.z) * (z - a.z) < 1 || (x - b.x) * (x - b.x) + (z - b.z) * (z - b.z) < 1 ? 0.15f : Room;
+                foreach (var w in walls)
+                    if (x + r > w.min.x && x - r < w.max.x && z + r > w.min.z && z - r < w.max.z) return false;
+                return true;
+            }
+            bool Sight(Vector3 p, Vector3 q)
+            {
+                int n = (int)(Vector3.Distance(p, q) / 0.25f) + 1;
+                for (int i = 0; i <= n; i++) { var m = Vector3.Lerp(p, q, i / (float)n); if (!Free(m.x, m.z)) return false; }
+                return true;
+            }
+            if (Sight(a, b)) return null;
+            int Idx(Vector3 p) => Math.Clamp((int)MathF.Round((p.x - x0) / Cell), 0, nx - 1) * nz + Math.Clamp((int)MathF.Round((p.z - z0) / Cell), 0, nz - 1);
+            Vector3 At(int i) => new Vector3(x0 + i / nz * Cell, a.y, z0 + i % nz * Cell);
+            int start = Idx(a), goal = Idx(b);
+            var free = new bool[nx * nz];
+            for (int i = 0; i < free.Length; i++) free[i] = Free(x0 + i / nz * Cell, z0 + i % nz * Cell);
+            var from = new int[nx * nz]; Array.Fill(from, -1); from[start] = start;
+            var open = new Queue<int>(); open.Enqueue(start);
+            while (open.Count > 0 && from[goal] < 0)
+            {
+                int i = open.Dequeue(), ix = i / nz, iz = i % nz;
+                for (int dx = -1; dx <= 1; dx++)
+                    for (int dz = -1; dz <= 1; dz++)
+                    {
+                        int jx = ix + dx, jz = iz + dz, j = jx * nz + jz;
+                        if ((dx == 0 && dz == 0) || jx < 0 || jz < 0 || jx >= nx || jz >= nz || from[j] >= 0) continue;
+                        if (j != goal && !free[j] || dx != 0 && dz != 0 && (!free[jx * nz + iz] || !free[ix * nz + jz])) continue;
+                        from[j] = i; open.Enqueue(j);
+                    }
+            }
+            if (from[goal] < 0) return null;
+            var cells = new List<Vector3> { b };
+            for (int i = from[goal]; i != start; i = from[i]) cells.Add(At(i));
+            cells.Add(a); cells.Reverse();
+            var corners = new List<Vector3> { a };
+            for (int k = 1; k < cells.Count; k++)
+                if (k == cells.Count - 1 || !Sight(corners[corners.Count - 1], cells[k + 1])) corners.Add(cells[k]);
+            return corners.ToArray();
         }
     }
 
