@@ -48,6 +48,7 @@ namespace Tests
             // The chat's pranks are timestamps in game time, which restarts at 0 with the next test.
             ChatMods.DiscoUntil = ChatMods.BlackoutUntil = ChatMods.InvertUntil = 0;
             ChatMods.GravityMul = ChatMods.HearingMul = 1f;
+            Physics.gravity = new Vector3(0, -9.81f, 0); // the chat's low gravity is undone by a timer of the last night
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 
