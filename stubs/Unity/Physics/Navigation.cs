@@ -83,34 +83,35 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             bool ok = SamplePosition(sourcePosition, out var a, OnMesh, areaMask) & SamplePosition(targetPosition, out var b, OnMesh, areaMask);
-            path.corners = ok ? Route(a.position, b.position) ?? new[] { a.position, b.position } : new Vector3[0];
+            path.corners = ok ? Route(a.position, b.position, 12f) ?? Route(a.position, b.position, 60f) ?? new[] { a.position, b.position } : new Vector3[0];
             return ok;
         }
 
-        // A plain way round the walls on one floor (so what a walker carries goes through the doorways): a search over
-        // 0.5 m cells that keep 0.5 m from level colliders between knee and head height, then the corners where the
-        // line of sight breaks. Null (a straight path) when the line is clear, the ends are on different floors or no
-        // way is found.
-        static Vector3[] Route(Vector3 a, Vector3 b)
+        // A plain way round the walls on one floor (so what a walker carries goes through the doorways): a cheapest-way
+        // search over 0.5 m cells that keep 0.5 m from level colliders between knee and head height (dearer the nearer
+        // a wall, so it keeps to the middle of a doorway), within a margin round the ends; then the corners where a
+        // line keeping a metre from the walls breaks. Null (a straight path) when the line is clear, the ends are on
+        // different floors or no way is found.
+        static Vector3[] Route(Vector3 a, Vector3 b, float margin)
         {
-            const float Cell = 0.5f, Room = 0.5f, Margin = 12f;
+            const float Cell = 0.5f;
             if (MathF.Abs(a.y - b.y) > 0.6f) return null;
             float lo = MathF.Min(a.y, b.y) + 0.3f, hi = MathF.Max(a.y, b.y) + 1.8f;
-            float x0 = MathF.Min(a.x, b.x) - Margin, z0 = MathF.Min(a.z, b.z) - Margin;
-            int nx = (int)((MathF.Abs(a.x - b.x) + 2 * Margin) / Cell) + 1, nz = (int)((MathF.Abs(a.z - b.z) + 2 * Margin) / Cell) + 1;
+            float x0 = MathF.Min(a.x, b.x) - margin, z0 = MathF.Min(a.z, b.z) - margin;
+            int nx = (int)((MathF.Abs(a.x - b.x) + 2 * margin) / Cell) + 1, nz = (int)((MathF.Abs(a.z - b.z) + 2 * margin) / Cell) + 1;
             var walls = new List<(Vector3 min, Vector3 max)>();
             foreach (var c in Physics.colliders)
             {
                 if (!c.Live || c.isTrigger || (EnvLayers & (1 << c.gameObject.layer)) == 0) continue;
                 var w = (min: Physics.Min(c.bounds), max: Physics.Max(c.bounds));
-                if (w.max.y > lo && w.min.y < hi && w.max.x > x0 - Room && w.min.x < x0 + nx * Cell + Room
-                    && w.max.z > z0 - Room && w.min.z < z0 + nz * Cell + Room) walls.Add(w);
+                if (w.max.y > lo && w.min.y < hi && w.max.x > x0 - 1 && w.min.x < x0 + nx * Cell + 1
+                    && w.max.z > z0 - 1 && w.min.z < z0 + nz * Cell + 1) walls.Add(w);
             }
             // Within a metre of either end the walls may come closer (a walker starts and stops at walls too).
-            bool Free(float x, float z)
+            bool Free(float x, float z, float room)
             {
                 if (!Ground(new Vector3(x, a.y, z), 0.6f, 0.6f, out _)) return false;
-                float r = (x - a.x) * (x - a.x) + (z - a.z) * (z - a.z) < 1 || (x - b.x) * (x - b.x) + (z - b.z) * (z - b.z) < 1 ? 0.15f : Room;
+                float r = (x - a.x) * (x - a.x) + (z - a.z) * (z - a.z) < 1 || (x - b.x) * (x - b.x) + (z - b.z) * (z - b.z) < 1 ? 0.15f : room;
                 foreach (var w in walls)
                     if (x + r > w.min.x && x - r < w.max.x && z + r > w.min.z && z - r < w.max.z) return false;
                 return true;
@@ -118,27 +119,44 @@ namespace UnityEngine.AI
             bool Sight(Vector3 p, Vector3 q)
             {
                 int n = (int)(Vector3.Distance(p, q) / 0.25f) + 1;
-                for (int i = 0; i <= n; i++) { var m = Vector3.Lerp(p, q, i / (float)n); if (!Free(m.x, m.z)) return false; }
+                for (int i = 0; i <= n; i++) { var m = Vector3.Lerp(p, q, i / (float)n); if (!Free(m.x, m.z, 2f)) return false; }
                 return true;
             }
             if (Sight(a, b)) return null;
             int Idx(Vector3 p) => Math.Clamp((int)MathF.Round((p.x - x0) / Cell), 0, nx - 1) * nz + Math.Clamp((int)MathF.Round((p.z - z0) / Cell), 0, nz - 1);
             Vector3 At(int i) => new Vector3(x0 + i / nz * Cell, a.y, z0 + i % nz * Cell);
             int start = Idx(a), goal = Idx(b);
-            var free = new bool[nx * nz];
-            for (int i = 0; i < free.Length; i++) free[i] = Free(x0 + i / nz * Cell, z0 + i % nz * Cell);
-            var from = new int[nx * nz]; Array.Fill(from, -1); from[start] = start;
-            var open = new Queue<int>(); open.Enqueue(start);
-            while (open.Count > 0 && from[goal] < 0)
+            // Cells from the nearest blocked one (up to 6), by a flood from the blocked cells.
+            var near = new int[nx * nz];
+            var flood = new Queue<int>();
+            for (int i = 0; i < near.Length; i++)
             {
-                int i = open.Dequeue(), ix = i / nz, iz = i % nz;
+                bool ok = Free(x0 + i / nz * Cell, z0 + i % nz * Cell, 0.5f);
+                near[i] = ok ? 6 : 0;
+                if (!ok) flood.Enqueue(i);
+            }
+            while (flood.Count > 0)
+            {
+                int i = flood.Dequeue();
+                foreach (int j in new[] { i - nz, i + nz, (i % nz) > 0 ? i - 1 : -1, (i % nz) < nz - 1 ? i + 1 : -1 })
+                    if (j >= 0 && j < near.Length && near[j] > near[i] + 1) { near[j] = near[i] + 1; flood.Enqueue(j); }
+            }
+            var cost = new float[nx * nz]; Array.Fill(cost, float.MaxValue); cost[start] = 0;
+            var from = new int[nx * nz]; Array.Fill(from, -1); from[start] = start;
+            var open = new PriorityQueue<int, float>(); open.Enqueue(start, 0);
+            while (open.TryDequeue(out int i, out float ci))
+            {
+                if (i == goal) break;
+                if (ci > cost[i]) continue;
+                int ix = i / nz, iz = i % nz;
                 for (int dx = -1; dx <= 1; dx++)
                     for (int dz = -1; dz <= 1; dz++)
                     {
                         int jx = ix + dx, jz = iz + dz, j = jx * nz + jz;
-                        if ((dx == 0 && dz == 0) || jx < 0 || jz < 0 || jx >= nx || jz >= nz || from[j] >= 0) continue;
-                        if (j != goal && !free[j] || dx != 0 && dz != 0 && (!free[jx * nz + iz] || !free[ix * nz + jz])) continue;
-                        from[j] = i; open.Enqueue(j);
+                        if ((dx == 0 && dz == 0) || jx < 0 || jz < 0 || jx >= nx || jz >= nz) continue;
+                        if (j != goal && near[j] == 0 || dx != 0 && dz != 0 && (near[jx * nz + iz] == 0 || near[ix * nz + jz] == 0)) continue;
+                        float cj = ci + (dx != 0 && dz != 0 ? 1.41f : 1f) * (1 + (6 - near[j]) * 0.75f);
+                        if (cj < cost[j]) { cost[j] = cj; from[j] = i; open.Enqueue(j, cj); }
                     }
             }
             if (from[goal] < 0) return null;
