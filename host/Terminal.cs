@@ -29,7 +29,6 @@ namespace Host
         static Vector2 delta;
         static Keyboard keyboard;
         static Mouse mouse;
-        static List<Selectable> numbered;
 
         public static void Start()
         {
@@ -75,10 +74,11 @@ namespace Host
                     else Print("no slider " + s);
                     return;
                 case "key" when w.Length > 1:
-                    var names = w[1].Split('+');
-                    foreach (var k in names)
-                        if (!Enum.TryParse<Key>(k, true, out _) || !char.IsLetter(k[0])) { Print("no key " + k); return; }
-                    foreach (var k in names) keys[Enum.Parse<Key>(k, true)] = until(2);
+                    var held = new List<Key>();
+                    foreach (var k in w[1].Split('+'))
+                        if (Enum.TryParse<Key>(k, true, out var key) && char.IsLetter(k[0])) held.Add(key);
+                        else { Print("no key " + k); return; }
+                    foreach (var key in held) keys[key] = until(2);
                     return;
                 case "mouse" when w.Length > 2 && float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var dx)
                                   && float.TryParse(w[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var dy):
@@ -92,7 +92,11 @@ namespace Host
         }
 
         // Numbers as `screen` gives them now.
-        static Selectable Numbered(int n) { Shown(); return n >= 1 && n <= numbered.Count ? numbered[n - 1] : null; }
+        static Selectable Numbered(int n)
+        {
+            var numbered = Shown(new StringBuilder());
+            return n >= 1 && n <= numbered.Count ? numbered[n - 1] : null;
+        }
 
         // As AutoTest's own Click finds a button: active, interactable, first label's text starting with the words.
         static Button FindButton(string label) =>
@@ -102,20 +106,21 @@ namespace Host
 
         static string Plain(string s) => Regex.Replace(s ?? "", "<.*?>", "").Trim();
 
-        static StringBuilder Shown()
+        // Writes the shown text into sb and returns the numbered elements in order.
+        static List<Selectable> Shown(StringBuilder sb)
         {
-            var sb = new StringBuilder();
-            numbered = new List<Selectable>();
+            var numbered = new List<Selectable>();
             var canvases = UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
                 .Where(c => c.isActiveAndEnabled && (c.transform.parent == null || !c.transform.parent.GetComponentInParent<Canvas>()))
                 .OrderBy(c => c.sortingOrder);
-            foreach (var c in canvases) Walk(c.transform, sb);
-            return sb;
+            foreach (var c in canvases) Walk(c.transform, sb, numbered);
+            return numbered;
         }
 
         static void Screen()
         {
-            var sb = Shown();
+            var sb = new StringBuilder();
+            Shown(sb);
             var cam = Camera.main;
             if (PlayerController.Local && cam)
             {
@@ -131,7 +136,7 @@ namespace Host
         }
 
         // Hierarchy order: each shown text on a line; buttons, sliders and fields numbered with what they hold.
-        static void Walk(Transform tr, StringBuilder sb)
+        static void Walk(Transform tr, StringBuilder sb, List<Selectable> numbered)
         {
             if (!tr.gameObject.activeSelf || tr.GetComponent<Canvas>() is Canvas c && !c.enabled) return;
             string item = null;
@@ -148,7 +153,7 @@ namespace Host
                 return;
             }
             if (tr.GetComponent<TMP_Text>() is TMP_Text text && text.enabled && Plain(text.text) != "") sb.AppendLine(Plain(text.text));
-            for (int i = 0; i < tr.childCount; i++) Walk(tr.GetChild(i), sb);
+            for (int i = 0; i < tr.childCount; i++) Walk(tr.GetChild(i), sb, numbered);
         }
 
         static void Print(string s) { System.Console.Out.WriteLine(s); System.Console.Out.Flush(); }
