@@ -1,6 +1,7 @@
 // The Manor scene, built plainly in code: a yard, a house of six rooms on one floor (box colliders on the
-// Env layers, doors, mirrors, lights), its copy for the Other Side at z+2000, the carriage with its zone,
-// spawns and bell, the spot lists, the boss altar, the directors, the HUD, the camera and the NavMeshSurface.
+// Env layers, doors (one secret, opened by a bust), mirrors, lights), its copy for the Other Side at z+2000, the
+// carriage with its zone, spawns and bell, the spot lists, the boss altar, the directors, the HUD, the camera and
+// the NavMeshSurface.
 using System.Collections.Generic;
 using LorlaRia;
 using Unity.AI.Navigation;
@@ -17,6 +18,8 @@ namespace Host
         // trailer its seven far-apart spots.
         const int Rooms = 6;
         const float Length = Rooms * 15f, Depth = 20f, Height = 3.2f, Wall = 0.3f, DoorWidth = 1.6f;
+        // The secret doorway: a second opening in the last inner wall, away from its middle one, where no walk goes.
+        const float SecretX = (Rooms - 1) * 15f, SecretZ = 16f;
 
         public static void Build()
         {
@@ -27,6 +30,14 @@ namespace Host
             Geometry(Prefabs.Child(scene.transform, "OtherSideCopy", Vector3.zero).transform, OtherSide.Offset);
             var doors = new List<Door> { MakeDoor(level.transform, new Vector3(5f, 0, 0), 0) };
             for (int i = 1; i < Rooms; i++) doors.Add(MakeDoor(level.transform, new Vector3(i * 15f, 0, Depth / 2), 90));
+            // The secret door comes after the others; the bust beside it, against the wall, opens it.
+            var secret = MakeDoor(level.transform, new Vector3(SecretX, 0, SecretZ), 90);
+            secret.secret = true;
+            doors.Add(secret);
+            var bust = Prefabs.Child(level.transform, "Bust", new Vector3(SecretX - .4f, 0, SecretZ + 2.4f));
+            Prefabs.Box(bust, Vector3.up * .85f, new Vector3(.4f, 1.7f, .4f));
+            Prefabs.Blank(bust);
+            bust.AddComponent<SecretButton>().doorIndex = doors.Count - 1;
             // Four mirrors: a night opens three, so one stays closed (the cine films Morwen's name in a closed one).
             foreach (var x in new[] { 14.8f, 29.8f, 44.8f, 59.8f })
             {
@@ -119,7 +130,9 @@ namespace Host
             {
                 float x = i * 15f;
                 Slab(root, "WallInner", o + new Vector3(x - Wall / 2, 0, 0), o + new Vector3(x + Wall / 2, Height, Depth / 2 - DoorWidth / 2));
-                Slab(root, "WallInner", o + new Vector3(x - Wall / 2, 0, Depth / 2 + DoorWidth / 2), o + new Vector3(x + Wall / 2, Height, Depth));
+                float end = x == SecretX ? SecretZ - DoorWidth / 2 : Depth;
+                Slab(root, "WallInner", o + new Vector3(x - Wall / 2, 0, Depth / 2 + DoorWidth / 2), o + new Vector3(x + Wall / 2, Height, end));
+                if (x == SecretX) Slab(root, "WallInner", o + new Vector3(x - Wall / 2, 0, SecretZ + DoorWidth / 2), o + new Vector3(x + Wall / 2, Height, Depth));
             }
         }
 

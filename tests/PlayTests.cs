@@ -266,6 +266,22 @@ namespace Tests
             Assert.True(Vector3.Distance(me.transform.position, at) > 5f);
         }
 
+        [Fact]
+        public void OnlyTheBustOpensTheSecretDoor()
+        {
+            Night(new Vector3(73.4f, 0, 18.4f), 90);
+            var ds = DoorSystem.I;
+            int secret = ds.doors.Length - 1;
+            Assert.True(ds.doors[secret].secret && !ds.IsOpen(secret));
+            Assert.True(Shows("[E] Girar o busto"));
+            Tap(Key.E); Frames(15);
+            Assert.True(ds.IsOpen(secret));
+            ds.ToggleRpc(secret); Frames(2);
+            Assert.True(ds.IsOpen(secret));
+            Tap(Key.E); Frames(15);
+            Assert.False(ds.IsOpen(secret));
+        }
+
         // J20
         [Fact]
         public void KitKeysShowReadingsDropTheDiaryAndAskTheRecorder()
