@@ -54,8 +54,9 @@ namespace LorlaRia
             mix = Mathf.MoveTowards(mix, up ? 1 : 0, Time.deltaTime * .5f);
             inside.volume = .35f * mix * Settings.SfxVol;
             outside.volume = .45f * (1 - mix) * Settings.SfxVol;
-            // Rain is quieter indoors: 0.35 against 0.6 outside, fading to 0 when Rain is off.
-            rain.volume = Mathf.MoveTowards(rain.volume, Rain ? (mix > .5f ? .35f : .6f) : 0, Time.deltaTime * .3f);
+            // Rain is quieter indoors: 0.35 against 0.6 outside, scaled by the effects volume,
+            // fading to 0 when Rain is off.
+            rain.volume = Mathf.MoveTowards(rain.volume, Rain ? (mix > .5f ? .35f : .6f) * Settings.SfxVol : 0, Time.deltaTime * .3f);
             Music();
         }
 

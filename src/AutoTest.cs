@@ -1164,12 +1164,10 @@ namespace LorlaRia
             StopRec();
             yield return Tour(me, gd);
 
-            Rec("entrega_carroca");
-            // Rec closes the take opened just before it, so this second Rec starts the catacomb
-            // clip.
             Rec("catacumbas");
             yield return HostCatacombs(me, gd);
             StopRec();
+            Rec("entrega_carroca");
             yield return Deliver(me, gd);
             StopRec();
             Rec("morte_fantasma");

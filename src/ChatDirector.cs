@@ -51,7 +51,7 @@ namespace LorlaRia
             // Shuffling before GroupBy makes each group's First a random effect of that category,
             // and excluding the winner's category keeps the three options in distinct categories.
             var others = Pool.Where(e => e.cat != win.cat).OrderBy(_ => UnityEngine.Random.value)
-                          .GroupBy(e => e.cat).Select(g => g.First()).Take(2);
+                          .GroupBy(e => e.cat).Select(g => g.First()).Take(2).ToList();
             // The forced winner goes in the middle slot, which is why bias is set to index 1. If
             // only one other category exists, First and Last are the same effect and it is shown
             // twice.
@@ -299,9 +299,9 @@ namespace LorlaRia
                     if (fake) fake.fake = true;
                     break;
                 // The departure time moves 30 earlier but never to less than 20 past the current
-                // clock. For example, with the clock at 100 and LeaveAt at 110, the result is 120,
-                // not 80.
-                case "pressa": if (dir) dir.LeaveAt.Value = Mathf.Max(Mathf.CeilToInt(dir.Clock.Value) + 20, dir.LeaveAt.Value - 30); break;
+                // clock, and never later. For example, with the clock at 100 and LeaveAt at 130,
+                // the result is 120, not 100; with LeaveAt at 110 it stays 110.
+                case "pressa": if (dir) dir.LeaveAt.Value = Mathf.Min(dir.LeaveAt.Value, Mathf.Max(Mathf.CeilToInt(dir.Clock.Value) + 20, dir.LeaveAt.Value - 30)); break;
                 case "troca":
                     if (alive.Count >= 2)
                     {

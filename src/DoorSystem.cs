@@ -33,8 +33,13 @@ namespace LorlaRia
             for (int i = 0; i < open.Count && i < doors.Length; i++) doors[i].SetOpen(open[i], true);
             // Later changes drive each door individually; indexes outside either array are
             // ignored.
-            open.OnListChanged += e => { if (e.Index >= 0 && e.Index < doors.Length && e.Index < open.Count) doors[e.Index].SetOpen(open[e.Index]); };
+            open.OnListChanged += OnOpenChanged;
         }
+
+        // Unhooked on despawn, so a later spawn hooks it once again and not twice.
+        public override void OnNetworkDespawn() => open.OnListChanged -= OnOpenChanged;
+
+        void OnOpenChanged(NetworkListEvent<bool> e) { if (e.Index >= 0 && e.Index < doors.Length && e.Index < open.Count) doors[e.Index].SetOpen(open[e.Index]); }
 
         public bool IsOpen(int i) => i >= 0 && i < open.Count && open[i];
         public bool IsLocked(int i) => i >= 0 && i < locked.Count && locked[i];

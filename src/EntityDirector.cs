@@ -108,7 +108,7 @@ namespace LorlaRia
                 // The entry is rewritten as written before the RPC, so each diary sends WrittenRpc
                 // only once.
                 books[i] = (b.pos, b.id, true, 0f);
-                WrittenRpc(b.id, b.pos);
+                WrittenRpc(b.id, b.pos, Random.Range(0, Writings.Length));
             }
 
             if (Time.time < nextEvent) return;
@@ -326,10 +326,10 @@ namespace LorlaRia
         }
 
         [Rpc(SendTo.ClientsAndHost)]
-        void WrittenRpc(int id, Vector3 at)
+        void WrittenRpc(int id, Vector3 at, int word)
         {
             if (bookObjs.TryGetValue(id, out var go) && go)
-                go.GetComponentInChildren<TMPro.TextMeshPro>().text = Writings[Random.Range(0, Writings.Length)];
+                go.GetComponentInChildren<TMPro.TextMeshPro>().text = Writings[word];
             Sfx.At("diario_escrita", at, 0.9f, 12f, 0.08f);
         }
 
@@ -388,7 +388,7 @@ namespace LorlaRia
         {
             ClearOrbs();
             // limpa também as pegadas, os diários e os eventos recentes
-foreach (var f in footprints) if (f) Object.Destroy(f);
+foreach (var f in footprints) if (f) { Object.Destroy(f.GetComponent<Renderer>().sharedMaterial); Object.Destroy(f); }
             footprints.Clear();
             foreach (var b in bookObjs.Values) if (b) Object.Destroy(b);   // o diário some com a reinicialização: o novo começa em branco
             bookObjs.Clear();

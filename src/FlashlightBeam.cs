@@ -14,6 +14,7 @@ namespace LorlaRia
         Light spot;
         MeshRenderer mr;
         MaterialPropertyBlock mpb;
+        Mesh cone;
 
         void Start()
         {
@@ -27,13 +28,16 @@ namespace LorlaRia
             // 85%; e.g. 60° spot, length 9: tan(30°)·9·0.85 ≈ 4.42.
             var radius = Mathf.Tan(spot.spotAngle * 0.5f * Mathf.Deg2Rad) * length * 0.85f;
             var mf = go.AddComponent<MeshFilter>();
-            mf.sharedMesh = Cone(24, length, radius);
+            mf.sharedMesh = cone = Cone(24, length, radius);
             mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = beamMaterial;
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = false;
             mpb = new MaterialPropertyBlock();
         }
+
+        // The cone is made at run time, so it goes with the beam.
+        void OnDestroy() { if (cone) Destroy(cone); }
 
         void LateUpdate()
         {

@@ -126,7 +126,8 @@ namespace LorlaRia
                 var L = lights[i];
                 if (!L.light) continue;
                 // Luz distante não precisa piscar: só o que está perto.
-                if ((L.light.transform.position - camPos).sqrMagnitude > 900f && now > L.outUntil) continue;
+                // One that an outage left at zero is still lit again once the outage ends.
+                if ((L.light.transform.position - camPos).sqrMagnitude > 900f && now > L.outUntil && L.light.intensity > 0f) continue;
                 float k;
                 if (now < L.outUntil) k = 0f;
                 else if (now < L.flickerUntil)

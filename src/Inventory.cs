@@ -109,10 +109,9 @@ namespace LorlaRia
             Object.Destroy(disc.GetComponent<Collider>());
             // The disc sits 2 cm above the floor so it does not z-fight with the ground.
             disc.transform.position = at + Vector3.up * 0.02f; disc.transform.localScale = new Vector3(5, 0.01f, 5);
-            // Each use makes its own material, and it is left in place after the disc is destroyed
-            // 30 seconds later.
+            // Each use makes its own material, destroyed with the disc 30 seconds later.
             var m = new Material(Shader.Find("Universal Render Pipeline/Unlit")); m.SetColor("_BaseColor", new Color(.92f, .9f, .85f));
-            disc.GetComponent<Renderer>().sharedMaterial = m; Object.Destroy(disc, 30);
+            disc.GetComponent<Renderer>().sharedMaterial = m; Object.Destroy(disc, 30); Object.Destroy(m, 30);
             FX.Spawn("FX_Sparkles_Small_01", at + Vector3.up * 0.2f, 30);
         }
 

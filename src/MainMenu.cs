@@ -154,9 +154,10 @@ namespace LorlaRia
             SmallLabel(codeRow, "CÓDIGO DO CONVITE", 0f);
             codeField = UIKit.Input(codeRow, "ABC123", "", art, new Vector2(0f, -30f), new Vector2(300f, 56f));
             codeField.characterValidation = TMPro.TMP_InputField.CharacterValidation.Alphanumeric;
-            // Upper-cases each typed character, so codes reach Session.Join in capitals whatever
+            // Upper-cases each typed letter or digit and drops anything else, since this callback
+            // replaces the alphanumeric filter, so codes reach Session.Join in capitals whatever
             // the player types.
-            codeField.onValidateInput = (_, _, ch) => char.ToUpperInvariant(ch);
+            codeField.onValidateInput = (_, _, ch) => ch < 128 && char.IsLetterOrDigit(ch) ? char.ToUpperInvariant(ch) : '\0';
             codeField.onSubmit.AddListener(_ => Go());
 
             ident = UIKit.Rect(step, "Ident", art, new Vector2(132f, -630f), new Vector2(900f, 330f), art);

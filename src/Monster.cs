@@ -139,7 +139,7 @@ namespace LorlaRia
         void Update()
         {
             ClientVisuals();
-            if (anim) anim.speed = Frozen.Value ? 0f : 1f;
+            if (anim && Frozen.Value) anim.speed = 0f;
             if (!IsServer) return;
             if (!agent.isOnNavMesh) return;
 
@@ -171,7 +171,7 @@ namespace LorlaRia
             { Stun(1.3f, scream: true); return; }
             // Salt holds it in place.
             if (State.Value != MState.Stunned && State.Value != MState.Retreat && GameDirector.I && GameDirector.I.InSalt(transform.position))
-            { Stun(2f, true); return; }
+            { Stun(2f, kind == MonsterKind.Dama); return; }
 
             switch (State.Value)
             {
@@ -271,7 +271,7 @@ namespace LorlaRia
                 chaseStart = Time.time; SetState(MState.Chase);
                 // Target is written again after SetState; with Chase it is not cleared, so this
                 // repeats the value already set above.
-                Target.Value = p.OwnerClientId; ChaseRpc();
+                Target.Value = p.OwnerClientId; ChaseRpc(p.OwnerClientId);
             }
         }
 
@@ -581,6 +581,8 @@ namespace LorlaRia
                 case MState.Chase:
                     // Returning false lets the normal chase logic run this think.
                     if (IsLit()) { Hide(); return true; }   // the light his victim carries drives him off
+                    // Losing sight of the victim for 5 s sends him back into the walls.
+                    if (Time.time - lastSeen > 5f) { Hide(); return true; }
                     return false;
             }
             return false;
@@ -601,10 +603,11 @@ namespace LorlaRia
         static bool Outdoors(Vector3 p) { return !Physics.Raycast(p + Vector3.up * 1.2f, Vector3.up, 15f, Layers.Env, QueryTriggerInteraction.Ignore); }
 
         [Rpc(SendTo.Everyone)]
-        void ChaseRpc()
+        void ChaseRpc(ulong chased)
         {
             // Only the chased player's screen shakes; everyone else hears nothing from this call.
-            if (PlayerController.Local && Target.Value == PlayerController.Local.OwnerClientId)
+            // The target comes with the call, since Target's update may reach a client after it.
+            if (PlayerController.Local && chased == PlayerController.Local.OwnerClientId)
             {
                 ScreenFX.Shake(0.2f, 0.3f);
             }

@@ -31,6 +31,7 @@ namespace LorlaRia
         /// </summary>
         int cameFrom = -1;
         float cd;
+        NavMeshDataInstance copy;
         float fx;              // 0 here, 1 there - eased into the shader global
         bool lit;
         Color sky, eq, gr, fogCol;
@@ -53,7 +54,7 @@ namespace LorlaRia
             var s = FindFirstObjectByType<NavMeshSurface>();
             // The data is added a second time, moved by Offset, so the pathfinder also covers the
             // copy.
-            if (s && s.navMeshData) NavMesh.AddNavMeshData(s.navMeshData, s.transform.position + Offset,
+            if (s && s.navMeshData) copy = NavMesh.AddNavMeshData(s.navMeshData, s.transform.position + Offset,
                 s.transform.rotation);
 
             // Every mirror, in a stable order (by x, then z), gets a standing
@@ -228,6 +229,6 @@ namespace LorlaRia
         static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0; return Vector3.Distance(a, b); }
 
         void OnDestroy()
-        { Shader.SetGlobalFloat(OtherSideId, 0f); if (I == this) I = null; }
+        { Shader.SetGlobalFloat(OtherSideId, 0f); copy.Remove(); if (I == this) I = null; }
     }
 }

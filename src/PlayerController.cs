@@ -147,7 +147,8 @@ namespace LorlaRia
             }
         }
 
-        static string Trim(string s, int n) => string.IsNullOrEmpty(s) ? "Primo" : (s.Length <= n ? s : s[..n]);
+        // At most n characters and the 29 UTF-8 bytes that a FixedString32Bytes holds.
+        static string Trim(string s, int n) => string.IsNullOrEmpty(s) ? "Primo" : (s.Length <= n && System.Text.Encoding.UTF8.GetByteCount(s) <= 29 ? s : Trim(s[..^1], n));
 
         // ── per-frame ───────────────────────────────────────────
 

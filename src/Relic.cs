@@ -301,7 +301,7 @@ namespace LorlaRia
             foreach (var p in toDrop)
             {
                 if (p) p.DropServer();
-                else holders.Remove(p);
+                else RemoveHolder(p, Vector3.zero, Vector3.zero);
             }
         }
 

@@ -80,7 +80,7 @@ namespace LorlaRia
         /// Each cue line is "seconds id volume" with fixed decimals, for example "6.200
         /// chat_resultado 1.00".
         /// </summary>
-        void Cue(string id, float vol = 1) { cues.Add($"{VT:0.000} {id} {vol:0.00}"); }
+        void Cue(string id, float vol = 1) { cues.Add(System.FormattableString.Invariant($"{VT:0.000} {id} {vol:0.00}")); }
 
         IEnumerator Record()
         {
@@ -162,6 +162,7 @@ namespace LorlaRia
             title.text = a; sub.text = b;
             // Both lines fade in over 0.6 s, hold, then fade out over 0.6 s.
             for (float t = 0; t < .6f; t += Time.deltaTime) { title.alpha = sub.alpha = t / .6f; yield return null; }
+            title.alpha = sub.alpha = 1f;
             yield return new WaitForSeconds(hold);
             for (float t = 0; t < .6f; t += Time.deltaTime) { title.alpha = sub.alpha = 1 - t / .6f; yield return null; }
             title.text = sub.text = "";
@@ -563,6 +564,7 @@ namespace LorlaRia
             var cg = endCard.gameObject.AddComponent<CanvasGroup>();
             Cue("badalada");
             for (float t = 0; t < 1f; t += Time.deltaTime) { cg.alpha = t; yield return null; }
+            cg.alpha = 1f;
             yield return new WaitForSeconds(5f);
 
             // Cues are written only when the script reaches its end. A run that stops earlier

@@ -3,8 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -70,6 +72,22 @@ namespace Tests
             Wait(() => Directory.Exists(frames) && Directory.GetFiles(frames, "f*.jpg").Length >= 3, 40, "three frames");
             var first = File.ReadAllBytes(Path.Combine(frames, "f00000.jpg"));
             Assert.True(first.Length > 2 && first[0] == 0xFF && first[1] == 0xD8, "f00000.jpg is not a JPEG");
+        }
+
+        [Fact]
+        public void Trailer_cues_keep_decimal_points_under_a_comma_culture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var go = new UnityEngine.GameObject("Trailer");
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+                var trailer = go.AddComponent<LorlaRia.Trailer>();
+                typeof(LorlaRia.Trailer).GetMethod("Cue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trailer, new object[] { "badalada", 0.9f });
+                var cues = (List<string>)typeof(LorlaRia.Trailer).GetField("cues", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(trailer);
+                Assert.Matches(@"^\d+\.\d{3} badalada 0\.90$", cues.Single());
+            }
+            finally { CultureInfo.CurrentCulture = culture; UnityEngine.Object.DestroyImmediate(go); }
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace Tests
             Assert.True(Shows("Digite o código que o host passou."));
             Enter("ZZZZZZ");
             Wait(() => Shows("Código não encontrado."));
-            Enter(code.ToLowerInvariant());
+            Enter(code[..3].ToLowerInvariant() + " " + code[3..].ToLowerInvariant());   // a stray space is dropped as typed
 
             Wait(() => PlayerController.Local && PlayerController.All.Count == 2 && GameDirector.I);
             var me = PlayerController.Local;

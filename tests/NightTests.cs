@@ -2,6 +2,7 @@
 // the host's shortcuts; plus the rules they rest on (the quota, the clock readout, the modifier and contract draws).
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using LorlaRia;
 using Unity.Netcode;
 using UnityEngine;
@@ -97,6 +98,7 @@ namespace Tests
         public void ModifiersFollowTheirRulesAndEachHasItsEffect()
         {
             Settings.Endless = true;
+            Settings.SfxVol = 0f;   // the rain too is silent then
             AutoTest.NightSecondsOverride = 2f;
             HostLocal();
             StartNight();
@@ -123,6 +125,9 @@ namespace Tests
                 Assert.Equal(m == NightMod.LuaCheia, Monster.All.Any(x => x.kind == MonsterKind.Lobisomem));
                 Assert.Equal(m == NightMod.LuaCheia ? moonI * 2.4f : moonI, moon.intensity, 3);
                 Assert.Equal(m == NightMod.Tempestade, Ambience.Rain);
+                Frames(10);
+                var ambience = Object.FindFirstObjectByType<Ambience>();
+                Assert.Equal(0f, ((AudioSource)typeof(Ambience).GetField("rain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ambience)).volume);
                 Assert.Equal(m == NightMod.Silenciosa ? 2f : 1f, ChatMods.HearingMul);
                 Assert.Equal(m == NightMod.Apagao, rooms.All(l => l.intensity == 0f));
                 Assert.Equal(m == NightMod.Neblina ? fog * 2.8f : fog, RenderSettings.fogDensity, 4);

@@ -366,6 +366,20 @@ namespace Tests
             Tap(Key.F);
             Frames(10);
             Assert.Equal(MState.Stunned, lady.State.Value);
+            Assert.Equal(0f, lady.anim.speed);   // the stun freezes her
+        }
+
+        [Fact]
+        public void TheLurkerGoesBackIntoTheWallsWhenItLosesItsVictim()
+        {
+            var me = Night(new Vector3(7.5f, 0, 4f), 180);   // its back to it, so the flashlight does not drive it off
+            var ghoul = Spawn(MonsterKind.Ghoul, new Vector3(7.5f, 0, 12f), 180, MState.Dormant);
+            ghoul.ForceHunt(me);
+            Frames(2);
+            Assert.Equal(MState.Chase, ghoul.State.Value);
+            Tp(me, new Vector3(70f, 0, 4f), 0);   // far out of its sight
+            Until(() => ghoul.State.Value != MState.Chase, 6f);
+            Assert.Equal(MState.Dormant, ghoul.State.Value);
         }
 
         // J27

@@ -241,6 +241,14 @@ namespace Tests
             Until(() => Shows("O CHAT DECIDIU"), 35f, 0.1f);
             Assert.DoesNotContain(" joined #", Log());
             Assert.False(TwitchChat.Connected);
+            // A staged vote (trailer, harness) shows the forced effect between two of other categories.
+            for (int i = 0; i < 20; i++)
+            {
+                ChatDirector.I.TrailerVote("apagao", 3f);
+                Frames(16);
+                var cats = Regex.Matches(Text("O CHAT DECIDE"), @"^(\S+) · ", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+                Assert.Equal(3, cats.Distinct().Count());
+            }
         }
 
         [Fact]
