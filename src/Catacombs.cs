@@ -374,7 +374,7 @@ namespace LorlaRia
             if (!atCrypt && !atExit) return;
 
             var relic = player.HeldRelic;
-            bool tooBig = relic && (int)relic.size >= 2;
+            bool tooBig = relic && relic.size >= RelicSize.G;
             Hud.PromptOverride = tooBig ? "Grande demais para a escada estreita."
                 : atCrypt ? "[E] Descer às catacumbas" : "[E] Subir para o cemitério";
 

@@ -114,7 +114,7 @@ namespace LorlaRia
             if (Time.time < nextEvent) return;
             // The clock is read as 0 to 1 across 0..480. At 0 the gap is 35 to 60 s; at 480 it is
             // scaled by 0.55, so 19.25 to 33 s.
-            var clock = Mathf.InverseLerp(0f, 480f, GameDirector.I.Clock.Value);
+            var clock = Mathf.InverseLerp(0f, Cfg.NightGameMinutes, GameDirector.I.Clock.Value);
             nextEvent = Time.time + Random.Range(35f, 60f) * Mathf.Lerp(1f, 0.55f, clock);
             DoEvent();
         }

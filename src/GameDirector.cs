@@ -27,13 +27,13 @@ namespace LorlaRia
         public NetworkVariable<int> Night = new(1);
         public NetworkVariable<int> Quota = new(0);
         public NetworkVariable<int> Delivered = new(0);
-        public NetworkVariable<int> LeaveAt = new(480);
+        public NetworkVariable<int> LeaveAt = new(Cfg.NightGameMinutes);
         public NetworkVariable<float> Clock = new(0f);
         public NetworkVariable<int> Money = new(0);
         public NetworkVariable<NightMod> Mod = new(NightMod.Nenhum);
         public bool EntityRight { get; private set; }
         public NetworkVariable<int> CatacombSeed = new(0);  // 0 = casa sem catacumba (finale)
-        public bool IsFinale => !Endless.Value && Night.Value >= 7;
+        public bool IsFinale => !Endless.Value && Night.Value >= Cfg.FinalNight;
 
         public int PriceOf(ToolId t)
         {
@@ -46,7 +46,7 @@ namespace LorlaRia
         {
             // After night 7 the quota grows 15% per night on top of the night-7 value. The
             // difficulty multiplier is then applied and the result rounded to a multiple of 10.
-            float q = n <= 7 ? Cfg.QuotaFor(n) : Cfg.QuotaFor(7) * Mathf.Pow(1.15f, n - 7);
+            float q = n <= Cfg.FinalNight ? Cfg.QuotaFor(n) : Cfg.QuotaFor(Cfg.FinalNight) * Mathf.Pow(1.15f, n - Cfg.FinalNight);
             return Mathf.RoundToInt(q * Progress.QuotaMul(Diff.Value) / 10f) * 10;
         }
         public float MonsterSpeedMul => (Mod.Value == NightMod.LuaCheia ? 1.15f : 1f) * Progress.SpeedMul(Diff.Value);
@@ -224,7 +224,7 @@ namespace LorlaRia
             if (CurPhase.Value != Phase.Night) return;
 
             // 8 horas de relógio (22:00 a 06:00) em Cfg.NightSeconds
-            Clock.Value += (480f / Cfg.NightSeconds) * Time.deltaTime;
+            Clock.Value += (Cfg.NightGameMinutes / Cfg.NightSeconds) * Time.deltaTime;
 
             int h = Mathf.FloorToInt(Clock.Value / 60f);
             // This runs once per hour change: it chimes, notifies chat and reshuffles doors.
@@ -308,7 +308,7 @@ namespace LorlaRia
         {
             if (rp.Receive.SenderClientId != NetworkManager.ServerClientId) return;
             if (CurPhase.Value == Phase.Night) return;
-            Night.Value = 7;
+            Night.Value = Cfg.FinalNight;
             StartNight();
         }
 
@@ -415,7 +415,7 @@ namespace LorlaRia
             Delivered.Value = 0;
             Clock.Value = 0f;
             lastHour = 0;
-            LeaveAt.Value = 480;     // 06:00
+            LeaveAt.Value = Cfg.NightGameMinutes;     // 06:00
 
             for (int i = 0; i < PlayerController.All.Count; i++)
             {

@@ -326,7 +326,7 @@ namespace LorlaRia
             btn.colors = colors;
             btn.onClick.AddListener(TwitchClick);
             btn.onClick.AddListener(() => Sfx.UI("ui_click", 0.6f));
-            var sq = UIKit.Img(img.transform, "Sq", UIKit.Hex("9146ff"), left, Vector2.zero, new Vector2(size.y, size.y), left);
+            var sq = UIKit.Img(img.transform, "Sq", UIKit.Twitch, left, Vector2.zero, new Vector2(size.y, size.y), left);
             UIKit.Icon(sq.transform, Glitch(), new Vector2(0.5f, 0.5f), Vector2.zero, size.y * 0.62f, Color.white);
             var label = UIKit.Text(img.transform, "Label", "", UIKit.Fell, 28f, UIKit.Parchment, left,
                 new Vector2(size.y + 16f, 0f), new Vector2(size.x - size.y - 16f, size.y), TMPro.TextAlignmentOptions.Left, left);

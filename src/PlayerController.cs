@@ -219,7 +219,7 @@ namespace LorlaRia
             if (stamina <= 0f) exhausted = true;
             else if (stamina > .35f) exhausted = false;
 
-            float speed = (crouch ? 1.5f : run ? 5.4f : 2.8f) * CarryMultiplier();
+            float speed = (crouch ? Cfg.CrouchSpeed : run ? Cfg.RunSpeed : Cfg.WalkSpeed) * CarryMultiplier();
             Vector3 target = transform.TransformDirection(new(axes.x, 0, axes.y)).normalized * speed;
             Vector3 acc = Vector3.MoveTowards(new Vector3(vel.x, 0, vel.z), target, 30f * dt);
             vel.x = acc.x; vel.z = acc.z;
@@ -429,7 +429,7 @@ namespace LorlaRia
         {
             avatar.SetVisible(!dead || (Local != null && Local.Dead.Value && Local != this));
             // Ghosts move to their own layer and lose their capsule collider.
-            gameObject.layer = dead ? 12 : 8;
+            gameObject.layer = dead ? Layers.Ghost : Layers.Player;
             if (TryGetComponent<CapsuleCollider>(out var col)) col.enabled = !dead;
             if (IsOwner)
             {

@@ -63,8 +63,8 @@ namespace LorlaRia
             spawnTime = Time.time;
             // Layer 10 while held and layer 9 otherwise, kept in sync on every peer through the
             // Holders variable.
-            Holders.OnValueChanged += (_, n) => SetLayer(n > 0 ? 10 : 9);
-            SetLayer(Holders.Value > 0 ? 10 : 9);
+            Holders.OnValueChanged += (_, n) => SetLayer(n > 0 ? Layers.RelicHeld : Layers.Relic);
+            SetLayer(Holders.Value > 0 ? Layers.RelicHeld : Layers.Relic);
             // Any size beyond G, such as Enorme, falls through to 80.
             rb.mass = size switch { RelicSize.P => 3, RelicSize.M => 8, RelicSize.G => 25, _ => 80 };
             rb.interpolation = RigidbodyInterpolation.Interpolate;

@@ -74,7 +74,7 @@ namespace LorlaRia
             {
                 await InitServices();
                 // Relay is used, so players need only the session code, not an address.
-                var opt = new SessionOptions { MaxPlayers = 4, IsPrivate = true }.WithRelayNetwork();
+                var opt = new SessionOptions { MaxPlayers = Cfg.MaxPlayers, IsPrivate = true }.WithRelayNetwork();
                 Current = await MultiplayerService.Instance.CreateSessionAsync(opt);
                 _ = VoiceChat.Join("sa_" + Current.Id); // NÃO segura o início da partida: se a voz
                                                         // atrasar, os 4 ficavam presos no menu do host.

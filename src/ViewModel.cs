@@ -60,7 +60,7 @@ namespace LorlaRia
             vmCam.transform.SetParent(cam.transform, false);
             // The overlay draws only layer 13, and the main camera drops layer 13 below, so held
             // items and arms are drawn once, on top of world geometry, and never clip into walls.
-            vmCam.cullingMask = 1 << 13;
+            vmCam.cullingMask = 1 << Layers.ViewModel;
             vmCam.fieldOfView = 58f;
             vmCam.nearClipPlane = 0.01f;
             // Near plane 0.01 and far plane 4 fit objects held a few tenths of a metre from the
@@ -72,11 +72,11 @@ namespace LorlaRia
             var mainData = cam.GetUniversalAdditionalCameraData();
             // Guard against adding the same overlay to the stack twice when Attach runs again.
             if (!mainData.cameraStack.Contains(vmCam)) mainData.cameraStack.Add(vmCam);
-            cam.cullingMask &= ~(1 << 13);
+            cam.cullingMask &= ~(1 << Layers.ViewModel);
             vm.hand = new GameObject("Hand").transform;
             vm.hand.SetParent(vm.transform, false);
             vm.glow = MakeGlow(vm.hand);
-            vm.rig = Rig.Make(vm.hand, 13);
+            vm.rig = Rig.Make(vm.hand, Layers.ViewModel);
         }
 
         public static Light MakeGlow(Transform hand)
@@ -148,7 +148,7 @@ namespace LorlaRia
                 if (model) Destroy(model);
                 shown = want;
                 raise = 0f; // abaixa e sobe de novo ao trocar de item
-                model = want == null ? null : Place(hand, want, 13);
+                model = want == null ? null : Place(hand, want, Layers.ViewModel);
                 if (model && rig != null)
                 {
                     rig.Hold(want, model);

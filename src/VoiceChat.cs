@@ -79,7 +79,7 @@ namespace LorlaRia
             DontDestroyOnLoad(holder);
             var src = p.ParticipantTapAudioSource;
             src.spatialBlend = 1f; src.rolloffMode = AudioRolloffMode.Custom;
-            src.maxDistance = 22f; src.dopplerLevel = 0f; src.spread = 40f;
+            src.maxDistance = Cfg.VoiceRange; src.dopplerLevel = 0f; src.spread = 40f;
             // Custom rolloff: full volume at 0, 0.35 at 60 % of the 22 m range, silent at 22 m.
             src.SetCustomCurve(AudioSourceCurveType.CustomRolloff,
                 new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.15f, 0.9f), new Keyframe(0.6f, 0.35f), new Keyframe(1f, 0f)));

@@ -30,7 +30,7 @@ namespace LorlaRia
         int silent;
         readonly List<float> speech = new();
         readonly Queue<float> preroll = new();
-        readonly float[] buf = new float[16000];
+        readonly float[] buf = new float[Mic.Rate];
         const int Frame = 320; // 20 ms @16k mono
 
         public static void Ensure()
@@ -76,7 +76,7 @@ namespace LorlaRia
                     for (int i = 0; i < Frame; i++) speech.Add(buf[off + i]);
                     // An utterance ends after 8800 samples of silence (0.55 s at 16 kHz) or beyond
                     // 80000 samples (5 s).
-                    if (silent > 8800 || speech.Count > 64000 * 5 / 4) Finish();
+                    if (silent > 8800 || speech.Count > Mic.Rate * 5) Finish();
                 } else { for (int i = 0; i < Frame; i++) preroll.Enqueue(buf[off + i]); while (preroll.Count > 4000) preroll.Dequeue(); }
             }
         }
@@ -95,7 +95,7 @@ namespace LorlaRia
             busy = true;
             try
             {
-                var r = await whisper.GetTextAsync(samples, 16000, 1);
+                var r = await whisper.GetTextAsync(samples, Mic.Rate, 1);
                 if (r == null) return;
                 Match(LastHeard = Normalize(r.Result));
             }
