@@ -1496,11 +1496,10 @@ namespace LorlaRia
             {
                 // One of them is filmed outdoors.
                 Vector3 place = feet;
-                // Prefab 3 is filmed outdoors and prefab 7 is not filmed. The indices refer to the
-                // order of monsterPrefabs.
-                if (k == 3 && gd.outdoorSpots.Length > 0)
+                // The Lobisomem is filmed outdoors and the Demonio is not filmed.
+                if (k == (int)MonsterKind.Lobisomem && gd.outdoorSpots.Length > 0)
                     place = NavPoint(gd.outdoorSpots[0].position, 3);
-                if (k == 7) continue;
+                if (k == (int)MonsterKind.Demonio) continue;
                 float yaw = OpenYaw(place);
                 yield return Tp(me, place, yaw, 0.8f);
                 var m = gd.SpawnMonster(k, 0);
@@ -1773,7 +1772,7 @@ namespace LorlaRia
             Shot("entrega_toast");
         }
 
-        // A real death: an Armor made to hunt the host, then the ghost walks
+        // A real death: the Mordomo made to hunt the host, then the ghost walks
         // and haunts.
         IEnumerator Death(PlayerController me, GameDirector gd)
         {
@@ -1783,8 +1782,7 @@ namespace LorlaRia
             yield return Tp(me, feet, yaw, 0.6f);
             me.FlashlightOn.Value = false;
             AutoTest.God = false;   // this one owes a real death
-            // Prefab 2 is the monster used for this death.
-            var m = gd.SpawnMonster(2, 0);
+            var m = gd.SpawnMonster((int)MonsterKind.Mordomo, 0);
             if (m)
             {
                 m.TrailerPlace(NavPoint(feet + Quaternion.Euler(0, yaw, 0) * Vector3.forward * 3f, 3), yaw + 180, MState.Wander);

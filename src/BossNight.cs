@@ -49,7 +49,7 @@ namespace LorlaRia
             if (!IsServer) return;
             var gd = GameDirector.I;
             Stage.Value = 1; Seals.Value = 0; Ritual.Value = 0;
-            aldric = gd.SpawnMonster(6, 0f);
+            aldric = gd.SpawnMonster((int)MonsterKind.Aldric, 0f);
             if (aldric) aldric.TrailerPlace(altar.position, 270f, MState.Wander);
             // If no relic has that display name, the first prefab is used, so relicPrefabs must
             // not be empty.

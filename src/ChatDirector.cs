@@ -291,7 +291,7 @@ namespace LorlaRia
                     if (inside.Count > 0 && Monster.All.Count > 0)
                         Monster.All[UnityEngine.Random.Range(0, Monster.All.Count)].ForceHunt(inside[UnityEngine.Random.Range(0, inside.Count)]);
                     break;
-                case "reforco": if (dir) dir.SpawnMonster(1, 20); break;
+                case "reforco": if (dir) dir.SpawnMonster((int)MonsterKind.Armadura, 20); break;
                 case "ouvido": foreach (var m in Monster.All) m.BoostHearing(60); break;
                 case "falsa":
                     var fake = Relic.All.Where(x => !x.fake && x.HolderCount == 0)
@@ -421,7 +421,7 @@ namespace LorlaRia
             if (spot == null) return;
             nextPossess = Time.time + 60f;
             possessCd[user] = Time.time + 300f;
-            var m = dir.SpawnMonster(1, 0);
+            var m = dir.SpawnMonster((int)MonsterKind.Armadura, 0);
             if (!m) return;
             m.TrailerPlace(spot.Value, 0, MState.Wander);
             // The displayed possessor name is cut to 30 characters. The death cause and chat

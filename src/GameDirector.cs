@@ -440,12 +440,12 @@ namespace LorlaRia
 
             if (Mod.Value == NightMod.LuaCheia)
             {
-                SpawnMonster(3, 30f);
-                if (n >= 5) SpawnMonster(3, 30f);
+                SpawnMonster((int)MonsterKind.Lobisomem, 30f);
+                if (n >= 5) SpawnMonster((int)MonsterKind.Lobisomem, 30f);
             }
             if (Mod.Value == NightMod.Banquete)
             {
-                SpawnMonster(1, 25f);
+                SpawnMonster((int)MonsterKind.Armadura, 25f);
                 // This doubles the house relics spawned so far. Catacomb and Other Side relics are
                 // spawned earlier in StartNight, so they are doubled too.
                 foreach (var r in Relic.All) r.Value.Value *= 2;
@@ -554,9 +554,9 @@ namespace LorlaRia
             // o monstro pesado aparece lá embaixo: você pega o objeto e recua
             if (n >= 2)
             {
-                // From night 2 one heavy monster guards the farthest cell: kind 2 before night 4
-                // and kind 4 from then on. If no navmesh point is found within 3 m, none spawns.
-                int kind = n >= 4 ? 4 : 2;
+                // From night 2 one heavy monster guards the farthest cell: the Mordomo before night 4
+                // and the Ghoul from then on. If no navmesh point is found within 3 m, none spawns.
+                int kind = n >= 4 ? (int)MonsterKind.Ghoul : (int)MonsterKind.Mordomo;
                 if (kind < monsterPrefabs.Length && UnityEngine.AI.NavMesh.SamplePosition(cat.FarthestCell(), out var h, 3f, -1))
                 {
                     var m = Instantiate(monsterPrefabs[kind], h.position, Quaternion.Euler(0, Random.Range(0, 360), 0));
@@ -590,7 +590,7 @@ namespace LorlaRia
             }
 
             // a Bruxa e o Demônio guardam o outro lado
-            foreach (int sp in new[] { 5, 7 })
+            foreach (int sp in new[] { (int)MonsterKind.Bruxa, (int)MonsterKind.Demonio })
                 if (sp < monsterPrefabs.Length)
                     for (int t = 0; t < 30; t++)
                     {
@@ -617,20 +617,20 @@ namespace LorlaRia
 
         void SpawnMonsters(int n)
         {
-            var kinds = new List<int> { 0 };                 // Dama sempre
-            if (n >= 2) kinds.Add(1);
-            if (n >= 3) kinds.Add(2);
-            if (n >= 4) kinds.Add(4);
-            if (n >= 5) kinds.Add(5);
-            // Kind 1 is listed twice from night 6, so two Armors spawn.
-            if (n >= 6) kinds.Add(1);                                        // Noite 6: segunda Armadura
-            if (Diff.Value == Difficulty.Pesadelo) kinds.Add(n >= 3 ? 2 : 0);   // +1 extra
+            var kinds = new List<int> { (int)MonsterKind.Dama };                 // Dama sempre
+            if (n >= 2) kinds.Add((int)MonsterKind.Armadura);
+            if (n >= 3) kinds.Add((int)MonsterKind.Mordomo);
+            if (n >= 4) kinds.Add((int)MonsterKind.Ghoul);
+            if (n >= 5) kinds.Add((int)MonsterKind.Bruxa);
+            // The Armadura is listed twice from night 6, so two Armors spawn.
+            if (n >= 6) kinds.Add((int)MonsterKind.Armadura);                                        // Noite 6: segunda Armadura
+            if (Diff.Value == Difficulty.Pesadelo) kinds.Add(n >= 3 ? (int)MonsterKind.Mordomo : (int)MonsterKind.Dama);   // +1 extra
             // From night 8, one random extra monster is added every two nights (8, 10, ...).
-            for (int i = 8; i <= n; i += 2) kinds.Add(new[] { 0, 1, 2, 4, 5 }[Random.Range(0, 5)]);  // +1 a cada 2 noites depois da 7
+            for (int i = 8; i <= n; i += 2) kinds.Add(new[] { (int)MonsterKind.Dama, (int)MonsterKind.Armadura, (int)MonsterKind.Mordomo, (int)MonsterKind.Ghoul, (int)MonsterKind.Bruxa }[Random.Range(0, 5)]);  // +1 a cada 2 noites depois da 7
             foreach (int k in kinds) SpawnMonster(k, 25f);
             // The Werewolf is added only after spawning, and only for its intro. It is spawned
             // separately in StartNight.
-            if (Mod.Value == NightMod.LuaCheia) kinds.Add(3);
+            if (Mod.Value == NightMod.LuaCheia) kinds.Add((int)MonsterKind.Lobisomem);
             // Distinct keeps duplicate kinds from sending a second intro. The introduced set holds
             // each intro to once per run.
             foreach (int k in kinds.Distinct())
@@ -640,7 +640,7 @@ namespace LorlaRia
         /// <summary>Spawna 1 monstro a >= minDist da carroça e longe dos jogadores.</summary>
         public Monster SpawnMonster(int kind, float minDistFromCarriage)
         {
-            var pool = kind == 3 && outdoorSpots != null && outdoorSpots.Length > 0 ? outdoorSpots : monsterSpots;
+            var pool = kind == (int)MonsterKind.Lobisomem && outdoorSpots != null && outdoorSpots.Length > 0 ? outdoorSpots : monsterSpots;
             if (kind >= monsterPrefabs.Length || pool.Length == 0) return null;
             Vector3 cp = carriage.transform.position;
             Transform best = null;
@@ -829,7 +829,7 @@ namespace LorlaRia
         {
             Hud.Fade(2.2f);
             var m = (NightMod)mod;
-            if (finale) Progress.SeeMonster(6);
+            if (finale) Progress.SeeMonster((int)MonsterKind.Aldric);
             string extra = (Endless.Value ? "  <color=#b47cff>· Casa Infinita</color>" : "")
                          + (diff != 1 ? $"  <color=#8fa8c8>· {Progress.DiffNames[diff]}</color>" : "");
             // ca >= 0 implies cb >= 0, because both contracts are set or cleared together.
@@ -940,8 +940,8 @@ namespace LorlaRia
         void IntroRpc(byte kind)
         {
             Progress.SeeMonster(kind);
-            // Kind 0 is recorded as seen but gets no toast.
-            if (kind == 0) return;
+            // The Dama is recorded as seen but gets no toast.
+            if (kind == (byte)MonsterKind.Dama) return;
             string mName = monsterPrefabs.Length > kind ? monsterPrefabs[kind].displayName : "";
             // The index is clamped to the last rule, so an unknown kind falls back to the final
             // entry.

@@ -155,7 +155,7 @@ namespace LorlaRia
             MirrorRpc(mirror.transform.position, p.Name);
             // An existing Dama is reused before spawning, so repeated summons move the same
             // monster instead of adding more.
-            var dama = Monster.All.FirstOrDefault(m => m.kind == MonsterKind.Dama) ?? GameDirector.I.SpawnMonster(0, 0f);
+            var dama = Monster.All.FirstOrDefault(m => m.kind == MonsterKind.Dama) ?? GameDirector.I.SpawnMonster((int)MonsterKind.Dama, 0f);
             if (dama)
             {
                 var spot = p.transform.position - p.transform.forward * 3f;
@@ -176,7 +176,7 @@ namespace LorlaRia
         IEnumerator ChildVisual(Vector3 at, Vector3 lookAt)
         {
             var gd = GameDirector.I; if (!gd || gd.monsterPrefabs.Length == 0) yield break;
-            var go = Object.Instantiate(gd.monsterPrefabs[0].gameObject, at, Quaternion.LookRotation(Flat(lookAt - at)));
+            var go = Object.Instantiate(gd.monsterPrefabs[(int)MonsterKind.Dama].gameObject, at, Quaternion.LookRotation(Flat(lookAt - at)));
             // Only the Animator stays on, so the clone plays animation without running monster
             // logic.
             foreach (var b in go.GetComponents<Behaviour>()) if (b is not Animator) b.enabled = false;
