@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Unity.Collections;
 using Unity.Netcode;
 using Unity.Netcode.Components;
 using UnityEngine;
@@ -183,7 +182,7 @@ namespace LorlaRia
                 if (!NetworkManager.Singleton.IsListening) Session.JoinLocal("127.0.0.1");
                 yield return Wait(3f);
             }
-            if (PlayerController.Local) PlayerController.Local.DisplayName.Value = (FixedString32Bytes)"Primo";
+            if (PlayerController.Local) PlayerController.Local.DisplayName.Value = "Primo";
             // It idles until the host ends the session, logging every 5 s so the watchdog never
             // fires while it waits.
             while (NetworkManager.Singleton && NetworkManager.Singleton.IsConnectedClient)
@@ -203,7 +202,7 @@ namespace LorlaRia
             yield return WaitFor(() => GameDirector.I && PlayerController.Local, 40f);
             var gd = GameDirector.I;
             var me = PlayerController.Local;
-            me.DisplayName.Value = (FixedString32Bytes)"Primo";
+            me.DisplayName.Value = "Primo";
             // The cine needs the second player in the scene. After 90 s it goes on alone, and the
             // beats with `cl` then fall back to the lawn point.
             yield return WaitFor(() => PlayerController.All.Count >= 2, 90f);
@@ -915,7 +914,6 @@ namespace LorlaRia
         {
             Cursor.lockState = CursorLockMode.Locked;
             if (Mouse.current == null) return;
-            var m = Mouse.current;
             // Only the buttons field is set, so the mouse delta and scroll in the event are zero
             // and the camera is turned through AutoLook alone.
             var state = new MouseState
@@ -924,7 +922,7 @@ namespace LorlaRia
                     (left ? 1u << (int)UnityEngine.InputSystem.LowLevel.MouseButton.Left : 0u) |
                     (right ? 1u << (int)UnityEngine.InputSystem.LowLevel.MouseButton.Right : 0u))
             };
-            InputSystem.QueueStateEvent(m, state);
+            InputSystem.QueueStateEvent(Mouse.current, state);
         }
 
         // Point the view at a world position without moving, so tools fire at it.
@@ -1093,7 +1091,7 @@ namespace LorlaRia
             Check("host_entra_na_mansao", waitOk, "");
             var gd = GameDirector.I;
             var me = PlayerController.Local;
-            me.DisplayName.Value = (FixedString32Bytes)"Host Teste";
+            me.DisplayName.Value = "Host Teste";
 
             yield return WaitFor(() => PlayerController.All.Count >= 2, 40f);
             Check("cliente_conectou", waitOk, "players=" + PlayerController.All.Count);
@@ -1133,7 +1131,7 @@ namespace LorlaRia
             var testRelic = gd.SpawnRelic(small,
                 NavPoint(Catacombs.I.CryptDoor + Quaternion.Euler(0, 270, 0) * Vector3.right * 1.3f, 3f) + Vector3.up * 0.5f,
                 Quaternion.identity);
-            testRelic.NameVar.Value = (FixedString64Bytes)"Relíquia de Teste";
+            testRelic.NameVar.Value = "Relíquia de Teste";
             // Marks where it came from; the catacomb carry is counted by CatDelivered.
             testRelic.origin = 1;
 
@@ -1201,7 +1199,7 @@ namespace LorlaRia
                 // It is placed 0.9 m to the side of the first active mirror, where the client
                 // looks for it by title.
                 gd.SpawnRelic(small, m.pos + Quaternion.Euler(0, m.yaw, 0) * Vector3.right * 0.9f + Vector3.up * 0.5f,
-                    Quaternion.identity).NameVar.Value = (FixedString64Bytes)"Relíquia de Teste 2";
+                    Quaternion.identity).NameVar.Value = "Relíquia de Teste 2";
             }
             Log("waiting for the client's Other Side carry");
             yield return WaitFor(() => gd.OtherDelivered.Value >= 1, 100f);
@@ -2057,7 +2055,7 @@ namespace LorlaRia
             if (!PlayerController.Local) { Finish(); yield break; }
 
             var me = PlayerController.Local;
-            me.DisplayName.Value = (FixedString32Bytes)"Cliente Teste";
+            me.DisplayName.Value = "Cliente Teste";
             yield return Wait(3f);
             Shot("cliente_lobby");
 

@@ -35,7 +35,7 @@ namespace LorlaRia
             // XP bar
             UIKit.Img(root, "XpBg", UIKit.A(UIKit.Parchment, .15f),
                 new Vector2(.5f, 1f), new Vector2(0, -142), new Vector2(600, 8), new Vector2(.5f, 1f));
-            var fill = UIKit.Img(root, "XpFill", UIKit.GoldHi,
+            UIKit.Img(root, "XpFill", UIKit.GoldHi,
                 new Vector2(.5f, 1f), new Vector2(-300, -142), new Vector2(600 * Progress.LevelFrac, 8), new Vector2(0, 1));
             UIKit.Text(root, "XpT", $"{Progress.Xp} / {Progress.XpFor(lvl + 1)} XP", UIKit.Mono, 15, UIKit.A(UIKit.Parchment, .6f),
                 new Vector2(.5f, 1f), new Vector2(400, -134), new Vector2(200, 22), TextAlignmentOptions.Left, new Vector2(.5f, 1f));

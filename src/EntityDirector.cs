@@ -55,7 +55,7 @@ namespace LorlaRia
             var gd = GameDirector.I;
             // Type is drawn uniformly over every index of Entities.Names, so that array and the
             // EntityType values must stay aligned.
-            Type.Value = (EntityType)(byte)Random.Range(0, Entities.Names.Length);
+            Type.Value = (EntityType)Random.Range(0, Entities.Names.Length);
             var cp = gd.carriage.transform.position;
             // Rooms closer than 25 units to the carriage are excluded; if every spot is that
             // close, monsterSpots[0] is used instead, so monsterSpots must not be empty.

@@ -767,8 +767,7 @@ namespace LorlaRia
         string BuildRecap()
         {
             var sb = new System.Text.StringBuilder();
-            bool win = lastSuccess;
-            sb.Append(win ? "COTA BATIDA" : "COTA PERDIDA").Append('|')
+            sb.Append(lastSuccess ? "COTA BATIDA" : "COTA PERDIDA").Append('|')
               .Append(Night.Value).Append('|').Append(Delivered.Value).Append('|').Append(Quota.Value).Append('|')
               .Append(moneyGained).Append('\n');
             if (!string.IsNullOrEmpty(entityLine)) sb.Append("E|").Append(entityLine).Append('\n');

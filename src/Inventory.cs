@@ -83,7 +83,7 @@ namespace LorlaRia
             ToolId? use = kb.gKey.wasPressedThisFrame ? ToolId.Sal
                         : kb.qKey.wasPressedThisFrame ? ToolId.Camera
                         : kb.tKey.wasPressedThisFrame ? ToolId.Sino : (ToolId?)null;
-            if (use != null) Use((ToolId)use.Value);
+            if (use != null) Use(use.Value);
         }
 
         public void Use(ToolId use)

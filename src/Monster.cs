@@ -503,10 +503,9 @@ namespace LorlaRia
             // Louder while hunting, quieter otherwise.
             if (voice)
             {
-                bool hunting = IsHunting;
                 // Volume eases by one unit per second, so going from quiet to full takes about
                 // 0.65 s.
-                voice.volume = Mathf.MoveTowards(voice.volume, hunting ? 1f : 0.35f, dtC);
+                voice.volume = Mathf.MoveTowards(voice.volume, IsHunting ? 1f : 0.35f, dtC);
             }
         }
 

@@ -16,10 +16,9 @@ namespace LorlaRia
             // An RPC can still arrive after Despawn. Without this check, two players could both
             // take the tool.
             if (!IsSpawned) return;
-            var nm = NetworkManager;
             // The sender is looked up on the server, so a client can only claim the tool for its
             // own player object.
-            if (!nm.ConnectedClients.TryGetValue(rp.Receive.SenderClientId, out var c) || !c.PlayerObject) return;
+            if (!NetworkManager.ConnectedClients.TryGetValue(rp.Receive.SenderClientId, out var c) || !c.PlayerObject) return;
             var p = c.PlayerObject.GetComponent<PlayerController>();
             // The server checks the 4 m range against its own positions.
             if (!p.Alive || Vector3.Distance(p.transform.position, transform.position) > 4f) return;

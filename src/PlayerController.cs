@@ -14,9 +14,6 @@ namespace LorlaRia
         public static PlayerController Local;
         public static readonly List<PlayerController> All = new();
 
-        const NetworkVariableReadPermission R = NetworkVariableReadPermission.Everyone;
-        const NetworkVariableWritePermission O = NetworkVariableWritePermission.Owner;
-
         // ── replicated state ────────────────────────────────────
         public NetworkVariable<FixedString32Bytes> DisplayName =
             new(writePerm: NetworkVariableWritePermission.Owner);
@@ -239,8 +236,7 @@ namespace LorlaRia
             if (Crouching.Value != crouch) Crouching.Value = crouch;
 
             // noise types: footsteps (walk/run), speech
-            float speed2 = acc.magnitude;
-            if (cc.isGrounded && speed2 > 1f && !crouch && Time.time > nextStepNoise)
+            if (cc.isGrounded && acc.magnitude > 1f && !crouch && Time.time > nextStepNoise)
             {
                 nextStepNoise = Time.time + (run ? .40f : .6f);
                 NoiseRpc(transform.position, run ? 7f : 2.5f, false);

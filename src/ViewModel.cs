@@ -245,8 +245,7 @@ namespace LorlaRia
                 var light = ViewModel.MakeGlow(sway);
                 light.name = "ArmLight"; light.intensity = 0.2f; light.color = new Color(1f, 0.85f, 0.75f);
                 light.renderingLayerMask = (int)ArmLayer;
-                var lad = light.GetUniversalAdditionalLightData();
-                lad.renderingLayers = ArmLayer;
+                light.GetUniversalAdditionalLightData().renderingLayers = ArmLayer;
                 foreach (AnimationState s in r.anim)
                     s.wrapMode = s.name.EndsWith("_idle") ? WrapMode.Loop : WrapMode.Once;
                 return r;
