@@ -27,14 +27,14 @@ namespace LorlaRia
         public static float NightSecondsOverride = -1f;
 
         readonly HashSet<Key> keys = new HashSet<Key>();
-        float cy, cp;
+        float lookYaw, lookPitch;
 
         /// <summary>
-        /// cy/cp mirror the last yaw and pitch given to AutoLook. Follow, Pan and Walk start their
+        /// lookYaw/lookPitch mirror the last yaw and pitch given to AutoLook. Follow, Pan and Walk start their
         /// motion from them, so every cine aim must go through Aim and not through AutoLook
         /// directly.
         /// </summary>
-        void Aim(PlayerController me, float yaw, float pitch) { cy = yaw; cp = pitch; me.AutoLook(yaw, pitch); }
+        void Aim(PlayerController me, float yaw, float pitch) { lookYaw = yaw; lookPitch = pitch; me.AutoLook(yaw, pitch); }
         static (float, float) Angles(PlayerController me, Vector3 target)
         {
             var to = target - me.head.position;
@@ -57,8 +57,8 @@ namespace LorlaRia
                 var a = Angles(me, target()); float yaw = a.Item1, pitch = a.Item2;
                 // The yaw is limited to degPerSec and the pitch to 60% of it. At 80°/s and 30 fps
                 // the view moves at most about 2.7° of yaw and 1.6° of pitch per frame.
-                Aim(me, Mathf.MoveTowardsAngle(cy, yaw, degPerSec * Time.deltaTime),
-                        Mathf.MoveTowards(cp, pitch, degPerSec * 0.6f * Time.deltaTime));
+                Aim(me, Mathf.MoveTowardsAngle(lookYaw, yaw, degPerSec * Time.deltaTime),
+                        Mathf.MoveTowards(lookPitch, pitch, degPerSec * 0.6f * Time.deltaTime));
                 yield return null;
             }
         }
@@ -98,8 +98,8 @@ namespace LorlaRia
                     // A 0.6 m arrival radius keeps the walker from circling a corner it cannot
                     // land on exactly.
                     if (to.magnitude < 0.6f) break;
-                    Aim(me, Mathf.MoveTowardsAngle(cy, Quaternion.LookRotation(to).eulerAngles.y, 110f * Time.deltaTime),
-                            Mathf.MoveTowards(cp, pitch, 30f * Time.deltaTime));
+                    Aim(me, Mathf.MoveTowardsAngle(lookYaw, Quaternion.LookRotation(to).eulerAngles.y, 110f * Time.deltaTime),
+                            Mathf.MoveTowards(lookPitch, pitch, 30f * Time.deltaTime));
                     yield return null;
                 }
             }
@@ -143,7 +143,7 @@ namespace LorlaRia
         // like teleporting.
         IEnumerator Place(PlayerController me, Vector3 feet, float yaw, float pitch = 0)
         {
-            // TeleportRpc sends the player there and Aim keeps cy/cp in line with the new yaw. The
+            // TeleportRpc sends the player there and Aim keeps lookYaw/lookPitch in line with the new yaw. The
             // 0.7 s wait lets the move reach the network and the physics before the next Rec.
             me.TeleportRpc(feet, yaw);
             Aim(me, yaw, pitch);
@@ -554,7 +554,7 @@ namespace LorlaRia
             MouseButtons(true);
             yield return Wait(0.7f);
             // The view turns 160° with the relic held, tipping 8° down, before carrying it off.
-            yield return Pan(me, cy, cy + 160f, 8f, 1.4f);
+            yield return Pan(me, lookYaw, lookYaw + 160f, 8f, 1.4f);
             KeyHold(Key.W, true);
             yield return Wait(2.2f);
             KeyHold(Key.W, false);
@@ -586,7 +586,7 @@ namespace LorlaRia
             yield return Wait(1.6f);
             // The pan turns back towards the mirror after the name is spoken, so the Dama can
             // appear in the turn.
-            yield return Pan(me, cy, mirrorYaw, 0, 0.9f);
+            yield return Pan(me, lookYaw, mirrorYaw, 0, 0.9f);
             var dama = Monster.All.FirstOrDefault(m => m.kind == MonsterKind.Dama);
             // Yielding either enumerator makes the take last 2.2 s whether or not the Dama came.
             yield return dama
@@ -628,7 +628,7 @@ namespace LorlaRia
         IEnumerator Blink(PlayerController me, Monster dem)
         {
             yield return Follow(me, () => Chest(dem), 2f, 80f);
-            float from = cy;
+            float from = lookYaw;
             // The turn away is 150°, enough for the Demon to be out of view, so that he can move
             // during the 1.8 s wait.
             yield return Pan(me, from, from + 150f, 0, 0.6f);  // really turn away first
@@ -636,7 +636,7 @@ namespace LorlaRia
             var a = Angles(me, Chest(dem));
             float yaw = a.Item1, pitch = a.Item2;
             // The turn back is quick (0.35 s), so his new distance reads as a jump.
-            yield return Pan(me, cy, yaw, pitch, 0.35f);
+            yield return Pan(me, lookYaw, yaw, pitch, 0.35f);
             yield return Follow(me, () => Chest(dem), 1.8f, 200f);
         }
 
@@ -650,7 +650,7 @@ namespace LorlaRia
             while (me.Alive && Time.time < end)
             {
                 var a = Angles(me, Chest(m));
-                Aim(me, Mathf.MoveTowardsAngle(cy, a.Item1, 120f * Time.deltaTime), a.Item2);
+                Aim(me, Mathf.MoveTowardsAngle(lookYaw, a.Item1, 120f * Time.deltaTime), a.Item2);
                 yield return null;
             }
             yield return Wait(1.2f);
@@ -930,7 +930,7 @@ namespace LorlaRia
         {
             var to = target - me.head.position;
             var flat = new Vector3(to.x, 0, to.z);
-            // Same fallback as Angles. Look does not update cy/cp, so it is only used outside the
+            // Same fallback as Angles. Look does not update lookYaw/lookPitch, so it is only used outside the
             // cine scenes.
             if (flat.sqrMagnitude < 1e-4f) flat = me.transform.forward;
             me.AutoLook(Quaternion.LookRotation(flat).eulerAngles.y, -Mathf.Atan2(to.y, flat.magnitude) * Mathf.Rad2Deg);

@@ -16,7 +16,7 @@ namespace LorlaRia
         /// </summary>
         public static RectTransform Build(Transform canvas, UnityAction onBack)
         {
-            var A = new Vector2(0f, 1f);
+            var TL = new Vector2(0f, 1f);
             var root = UIKit.Stretch(canvas, "Bestiary");
             var bg = root.gameObject.AddComponent<Image>();
             bg.sprite = UIKit.White;
@@ -44,12 +44,12 @@ namespace LorlaRia
             Section(root, "MONSTROS", new Vector2(60, -160));
             for (int i = 0; i < Bestiary.Monsters.Length; i++)
             {
-                var (name, rule, draw) = Bestiary.Monsters[i];
+                var (name, rule, _) = Bestiary.Monsters[i];
                 bool seen = Progress.SeenMonster(i);
                 // Four cards per row, 312 units apart in x and 318 in y, so monster 5 goes to row
                 // 1, column 1: (372, -512).
                 var pos = new Vector2(60 + (i % 4) * 312, -194 - (i / 4) * 318);
-                var card = UIKit.Img(root, "M" + i, new Color(.11f, .05f, .06f, .95f), A, pos, new Vector2(300, 306), A);
+                var card = UIKit.Img(root, "M" + i, new Color(.11f, .05f, .06f, .95f), TL, pos, new Vector2(300, 306), TL);
                 UIKit.Img(card.transform, "Line", UIKit.A(UIKit.Gold, seen ? .7f : .25f), new Vector2(.5f, 0), Vector2.zero, new Vector2(300, 2), new Vector2(.5f, 0));
 
                 // The portrait is a hand-drawn sprite at Assets/Resources/UI/Bestiary/m{i}.png.
@@ -83,7 +83,7 @@ namespace LorlaRia
                 // 84-high cards. Nothing here checks that enough rows fit before the perks column
                 // at x 1340 or the back button.
                 var pos = new Vector2(60 + (i % 4) * 312, -870 - (i / 4) * 92);
-                var card = UIKit.Img(root, "E" + i, new Color(.08f, .05f, .10f, .95f), A, pos, new Vector2(300, 84), A);
+                var card = UIKit.Img(root, "E" + i, new Color(.08f, .05f, .10f, .95f), TL, pos, new Vector2(300, 84), TL);
                 string clues = "";
                 // Each clue is cast to byte to index EvidenceNames, so every clue value has to
                 // stay inside that array. A seen entity with no clues leaves an empty second line.
@@ -91,14 +91,14 @@ namespace LorlaRia
                 UIKit.Text(card.transform, "T", seen
                     ? $"<font=\"Fell\"><size=125%><color=#b47cff>{Entities.Names[i]}</color></size></font>  {Entities.Hints[i]}\n<size=85%><color=#8fa8c8>{clues}</color></size>"
                     : "<color=#ffffff66>??? · descubra no diário da carroça</color>", UIKit.Garamond, 17, UIKit.Parchment,
-                    A, new Vector2(10, -6), new Vector2(282, 74), TextAlignmentOptions.TopLeft, A);
+                    TL, new Vector2(10, -6), new Vector2(282, 74), TextAlignmentOptions.TopLeft, TL);
             }
 
             // ---- perks ----
             var gx = new Vector2(1340, -160);
             Section(root, "DESBLOQUEIOS DA FAMÍLIA", gx);
             UIKit.Text(root, "PerksNote", "<i>Valem para todo mundo quando você hospeda.</i>", UIKit.Garamond, 19, UIKit.A(UIKit.Parchment, .55f),
-                A, gx + new Vector2(0, -30), new Vector2(520, 26), TextAlignmentOptions.Left, A);
+                TL, gx + new Vector2(0, -30), new Vector2(520, 26), TextAlignmentOptions.Left, TL);
             for (int i = 0; i < Progress.Perks.Length; i++)
             {
                 var (need, name, desc) = Progress.Perks[i];
@@ -108,11 +108,11 @@ namespace LorlaRia
                 // Cards sit 112 apart from 66 below the section heading, so perk 2 lands at (1340,
                 // -384).
                 var pos = gx + new Vector2(0, -66 - i * 112);
-                var card = UIKit.Img(root, "P" + i, new Color(.11f, .05f, .06f, got ? .95f : .6f), A, pos, new Vector2(520, 102), A);
+                var card = UIKit.Img(root, "P" + i, new Color(.11f, .05f, .06f, got ? .95f : .6f), TL, pos, new Vector2(520, 102), TL);
                 UIKit.Text(card.transform, "L", got ? "✓" : $"nv {need}", UIKit.Fell, got ? 40 : 24, got ? UIKit.GoldHi : UIKit.A(UIKit.Parchment, .45f),
                     new Vector2(0, .5f), new Vector2(12, 0), new Vector2(70, 60), TextAlignmentOptions.Center, new Vector2(0, .5f));
                 UIKit.Text(card.transform, "T", $"<font=\"Fell\"><size=130%>{name}</size></font>\n{desc}", UIKit.Garamond, 20,
-                    UIKit.A(UIKit.Parchment, got ? .95f : .45f), A, new Vector2(92, -10), new Vector2(416, 86), TextAlignmentOptions.TopLeft, A);
+                    UIKit.A(UIKit.Parchment, got ? .95f : .45f), TL, new Vector2(92, -10), new Vector2(416, 86), TextAlignmentOptions.TopLeft, TL);
             }
 
             var back = TitleItem.Make(root, "VOLTAR", new Vector2(1360, -990), 38, false, onBack);
@@ -124,7 +124,7 @@ namespace LorlaRia
 
         static void Section(Transform root, string label, Vector2 pos)
         {
-            // Same top-left anchor and pivot as A in Build, so a section's pos lines up with the
+            // Same top-left anchor and pivot as TL in Build, so a section's pos lines up with the
             // cards below it.
             var a = new Vector2(0, 1);
             var t = UIKit.Text(root, "S_" + label, label, UIKit.Garamond, 20, UIKit.A(UIKit.Gold, .95f), a, pos, new Vector2(900, 26), TextAlignmentOptions.Left, a);

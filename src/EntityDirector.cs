@@ -133,14 +133,14 @@ namespace LorlaRia
             switch (type)
             {
                 case EntityType.Poltergeist:
-                    var who = Relic.All.Where(r => r.HolderCount == 0 && Vector3.Distance(r.transform.position, room) < 10f)
+                    var relic = Relic.All.Where(r => r.HolderCount == 0 && Vector3.Distance(r.transform.position, room) < 10f)
                         .OrderBy(_ => Random.value).FirstOrDefault();
-                    if (who)
+                    if (relic)
                     {
                         // The event is placed at the thrown relic, so the EMF spike and chill
                         // follow the object rather than the room.
-                        at = who.transform.position;
-                        who.GetComponent<Rigidbody>().AddForce((Random.onUnitSphere + Vector3.up) * 6f, ForceMode.VelocityChange);
+                        at = relic.transform.position;
+                        relic.GetComponent<Rigidbody>().AddForce((Random.onUnitSphere + Vector3.up) * 6f, ForceMode.VelocityChange);
                     }
                     else DoorSystem.I?.SlamNearest(room, 10f);
                     break;
@@ -161,10 +161,10 @@ namespace LorlaRia
                     break;
                 case EntityType.Viuva:
                     // fecha as portas em volta da sala
-                    var door = DoorSystem.I;
-                    if (door)
-                        for (var i = 0; i < door.doors.Length; i++)
-                            if (Vector3.Distance(door.doors[i].Center, room) < 12f) door.SetServer(i, false);
+                    var doorSystem = DoorSystem.I;
+                    if (doorSystem)
+                        for (var i = 0; i < doorSystem.doors.Length; i++)
+                            if (Vector3.Distance(doorSystem.doors[i].Center, room) < 12f) doorSystem.SetServer(i, false);
                     SoundRpc("porta_bate", room + Vector3.up, 1f);
                     break;
                 case EntityType.Possessor:      // uma armadura adormecida caminha até a sala

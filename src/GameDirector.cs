@@ -568,8 +568,8 @@ namespace LorlaRia
         // ---------- OUTRO LADO ----------
         void OpenOtherSide(int n, bool finale)
         {
-            var surf = OtherSide.I;
-            int count = surf ? surf.Mirrors.Count : 0;
+            var otherSide = OtherSide.I;
+            int count = otherSide ? otherSide.Mirrors.Count : 0;
             if (finale || n < 2 || count == 0) { MirrorMask.Value = 0; return; }
             int mask = 0;
             // Up to three random mirrors are opened, with bit i standing for mirror i.
@@ -791,14 +791,14 @@ namespace LorlaRia
         /// <summary>awards: (jogador, título, descrição). Um troféu por pessoa, sem repetição.</summary>
         static System.Collections.Generic.List<(PlayerController, string, string)> Awards(List<PlayerController> ps)
         {
-            static string zf(float v) => $"<font=\"Mono\">{v:#,0}</font>".Replace(',', '.');   // número inteiro mono com milhar
+            static string MonoNumber(float v) => $"<font=\"Mono\">{v:#,0}</font>".Replace(',', '.');   // número inteiro mono com milhar
             PlayerController firstDead = ps.Where(p => p.Stats.deathTime >= 0).OrderBy(p => p.Stats.deathTime).FirstOrDefault();
             var defs = new (string title, System.Func<PlayerController, float> score, System.Func<PlayerController, string> desc)[]
             {
-                ("Carregador Oficial", p => p.Stats.delivered, p => "Levou " + zf(p.Stats.delivered) + " em relíquias até a carroça."),
-                ("Mão de Alface",      p => p.Stats.relicDamage, p => zf(p.Stats.relicDamage) + " em prejuízo. Culpa o vento."),
+                ("Carregador Oficial", p => p.Stats.delivered, p => "Levou " + MonoNumber(p.Stats.delivered) + " em relíquias até a carroça."),
+                ("Mão de Alface",      p => p.Stats.relicDamage, p => MonoNumber(p.Stats.relicDamage) + " em prejuízo. Culpa o vento."),
                 ("Primeiro a Cair",    p => p == firstDead ? 1 : 0, p => "Alguém tinha que ser o primeiro."),
-                ("Isca Profissional",  p => p.Stats.chased > 3f ? p.Stats.chased : 0, p => zf(p.Stats.chased) + " s com um monstro no calcanhar."),
+                ("Isca Profissional",  p => p.Stats.chased > 3f ? p.Stats.chased : 0, p => MonoNumber(p.Stats.chased) + " s com um monstro no calcanhar."),
                 ("Boca de Sino",       p => p.Stats.noise, p => "A casa inteira ouviu."),
                 ("Imortal",            p => p.Alive && p.Stats.hits == 0 ? 1 : 0, p => "Nem um arranhão. Suspeito."),
             };

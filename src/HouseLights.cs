@@ -9,8 +9,8 @@ namespace LorlaRia
     public class HouseLights : MonoBehaviour
     {
         public static HouseLights I;
-        class L { public Light light; public float baseI, seed, outUntil, flickerUntil; }
-        readonly List<L> lights = new();
+        class Lamp { public Light light; public float baseI, seed, outUntil, flickerUntil; }
+        readonly List<Lamp> lights = new();
         readonly List<(Light l, float intensity, Color color)> moons = new();
         float fogBase;
         float lightningUntil;
@@ -34,7 +34,7 @@ namespace LorlaRia
                 // único ponto de luz perto do jogador e não pode cair.
                 if (l.GetComponentInParent<PlayerController>()) continue;
                 if (l.GetComponentInParent<Carriage>()) continue;
-                lights.Add(new L { light = l, baseI = l.intensity, seed = Random.value * 100f });
+                lights.Add(new Lamp { light = l, baseI = l.intensity, seed = Random.value * 100f });
             }
             fogBase = RenderSettings.fogDensity;
         }
@@ -123,18 +123,18 @@ namespace LorlaRia
             var camPos = cam ? cam.transform.position : Vector3.zero;
             for (int i = 0; i < lights.Count; i++)
             {
-                var L = lights[i];
-                if (!L.light) continue;
+                var lamp = lights[i];
+                if (!lamp.light) continue;
                 // Luz distante não precisa piscar: só o que está perto.
                 // One that an outage left at zero is still lit again once the outage ends.
-                if ((L.light.transform.position - camPos).sqrMagnitude > 900f && now > L.outUntil && L.light.intensity > 0f) continue;
+                if ((lamp.light.transform.position - camPos).sqrMagnitude > 900f && now > lamp.outUntil && lamp.light.intensity > 0f) continue;
                 float k;
-                if (now < L.outUntil) k = 0f;
-                else if (now < L.flickerUntil)
-                    k = Mathf.PerlinNoise(L.seed, now * 25f) > 0.5f ? 1f : 0.05f;
+                if (now < lamp.outUntil) k = 0f;
+                else if (now < lamp.flickerUntil)
+                    k = Mathf.PerlinNoise(lamp.seed, now * 25f) > 0.5f ? 1f : 0.05f;
                 else
-                    k = 0.85f + 0.15f * Mathf.PerlinNoise(L.seed, now * 3.5f);
-                L.light.intensity = L.baseI * k;
+                    k = 0.85f + 0.15f * Mathf.PerlinNoise(lamp.seed, now * 3.5f);
+                lamp.light.intensity = lamp.baseI * k;
             }
         }
     }

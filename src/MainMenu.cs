@@ -53,7 +53,7 @@ namespace LorlaRia
 
             // Tela cheia, scale-crop: a arte NÃO é esticada. Sujeito à direita, céu à esquerda,
             // e um gradiente escuro sob o texto pra dar contraste.
-            var art = new Vector2(0f, 1f);
+            var TL = new Vector2(0f, 1f);
             var keyTex = Resources.Load<Texture2D>("UI/keyart");
             bg = UIKit.Stretch(canvas, "Bg");
             if (keyTex)
@@ -78,25 +78,25 @@ namespace LorlaRia
             var logoTex = Resources.Load<Texture2D>("UI/logo");
             if (logoTex)
             {
-                UIKit.Rect(canvas, "Logo", art, new Vector2(96f, -40f), new Vector2(560f, 411f), art)
+                UIKit.Rect(canvas, "Logo", TL, new Vector2(96f, -40f), new Vector2(560f, 411f), TL)
                     .gameObject.AddComponent<RawImage>().texture = logoTex;
             }
             else
             {
-                UIKit.Text(canvas, "Logo", "LORLARIA", UIKit.Fell, 96f, UIKit.GoldHi, art,
-                    new Vector2(110f, -80f), new Vector2(900f, 120f), TMPro.TextAlignmentOptions.Left, art);
+                UIKit.Text(canvas, "Logo", "LORLARIA", UIKit.Fell, 96f, UIKit.GoldHi, TL,
+                    new Vector2(110f, -80f), new Vector2(900f, 120f), TMPro.TextAlignmentOptions.Left, TL);
             }
 
             // Lista de títulos: MARGEM ESQUERDA, tipografia medieval.
             mainList = UIKit.Stretch(canvas, "Main");
             UIKit.Text(mainList, "Tag", "<i>Herdaram uma mansão. A mansão herdou vocês.</i>", UIKit.Garamond,
-                30f, UIKit.A(UIKit.Parchment, 0.85f), art, new Vector2(130f, -462f), new Vector2(800f, 40f),
-                TMPro.TextAlignmentOptions.Left, art);
+                30f, UIKit.A(UIKit.Parchment, 0.85f), TL, new Vector2(130f, -462f), new Vector2(800f, 40f),
+                TMPro.TextAlignmentOptions.Left, TL);
             UIKit.Text(mainList, "Family", FamilyLine(), UIKit.Garamond, 22f, UIKit.A(UIKit.Gold, 0.95f),
-                art, new Vector2(132f, -506f), new Vector2(900f, 30f), TMPro.TextAlignmentOptions.Left, art).textWrappingMode =
+                TL, new Vector2(132f, -506f), new Vector2(900f, 30f), TMPro.TextAlignmentOptions.Left, TL).textWrappingMode =
                 TMPro.TextWrappingModes.NoWrap;
 
-            const float arx = 130f;
+            const float listX = 130f;
             float y = -560f;
             // Captures y by reference, so each call uses y as decremented after the previous call.
             TitleItem Item(Transform parent, string label, UnityEngine.Events.UnityAction a, bool main = false, float x = 130f)
@@ -106,22 +106,22 @@ namespace LorlaRia
                 return it;
             }
             // The main entry uses a larger font and a bigger gap (76 instead of 62) below it.
-            Item(mainList, "HOSPEDAR A LIVE", () => OpenStep(false), main: true, x: arx); y -= 76;
-            Item(mainList, "ENTRAR COM CÓDIGO", () => OpenStep(true), x: arx); y -= 62;
-            Item(mainList, "BESTIÁRIO", OpenBestiary, x: arx); y -= 62;
-            Item(mainList, "CONFIGURAÇÕES", OpenSettings, x: arx); y -= 62;
-            Item(mainList, "SAIR", Application.Quit, x: arx);
+            Item(mainList, "HOSPEDAR A LIVE", () => OpenStep(false), main: true, x: listX); y -= 76;
+            Item(mainList, "ENTRAR COM CÓDIGO", () => OpenStep(true), x: listX); y -= 62;
+            Item(mainList, "BESTIÁRIO", OpenBestiary, x: listX); y -= 62;
+            Item(mainList, "CONFIGURAÇÕES", OpenSettings, x: listX); y -= 62;
+            Item(mainList, "SAIR", Application.Quit, x: listX);
 
             // Etapa de hospedar/entrar: título e campos.
             step = UIKit.Stretch(canvas, "Step");
             stepTitle = UIKit.Text(step, "Title", "", UIKit.Fell, 42f, UIKit.GoldHi,
-                art, new Vector2(130f, -470f), new Vector2(900f, 64f), TMPro.TextAlignmentOptions.Left, art);
+                TL, new Vector2(130f, -470f), new Vector2(900f, 64f), TMPro.TextAlignmentOptions.Left, TL);
             // Opções do host: modo e dificuldade.
-            hostOpts = UIKit.Rect(step, "HostOpts", art, new Vector2(132f, -540f), new Vector2(900f, 130f), art);
+            hostOpts = UIKit.Rect(step, "HostOpts", TL, new Vector2(132f, -540f), new Vector2(900f, 130f), TL);
             UIKit.Text(hostOpts, "ModeL", "MODO", UIKit.Garamond, 19f, UIKit.A(UIKit.Gold, 0.95f),
-                art, new Vector2(2f, -8f), new Vector2(150f, 24f), TMPro.TextAlignmentOptions.Left, art);
+                TL, new Vector2(2f, -8f), new Vector2(150f, 24f), TMPro.TextAlignmentOptions.Left, TL);
             UIKit.Text(hostOpts, "DiffL", "DIFICULDADE", UIKit.Garamond, 19f, UIKit.A(UIKit.Gold, 0.95f),
-                art, new Vector2(2f, -54f), new Vector2(150f, 24f), TMPro.TextAlignmentOptions.Left, art);
+                TL, new Vector2(2f, -54f), new Vector2(150f, 24f), TMPro.TextAlignmentOptions.Left, TL);
             modeChips = new TMPro.TextMeshProUGUI[2];
             float cx = 170f;
             for (int i = 0; i < 2; i++)
@@ -147,12 +147,12 @@ namespace LorlaRia
                 cx += diffChips[i].rectTransform.sizeDelta.x + 30f;
             }
             optsDesc = UIKit.Text(hostOpts, "Desc", "", UIKit.Garamond, 21f, UIKit.A(UIKit.Parchment, 0.7f),
-                art, new Vector2(2f, -94f), new Vector2(900f, 30f), TMPro.TextAlignmentOptions.Left, art);
+                TL, new Vector2(2f, -94f), new Vector2(900f, 30f), TMPro.TextAlignmentOptions.Left, TL);
             optsDesc.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             // Código só aparece no "entrar": no host ele é gerado depois, o jogador não escolhe.
-            codeRow = UIKit.Rect(step, "CodeRow", art, new Vector2(132f, -540f), new Vector2(420f, 96f), art);
+            codeRow = UIKit.Rect(step, "CodeRow", TL, new Vector2(132f, -540f), new Vector2(420f, 96f), TL);
             SmallLabel(codeRow, "CÓDIGO DO CONVITE", 0f);
-            codeField = UIKit.Input(codeRow, "ABC123", "", art, new Vector2(0f, -30f), new Vector2(300f, 56f));
+            codeField = UIKit.Input(codeRow, "ABC123", "", TL, new Vector2(0f, -30f), new Vector2(300f, 56f));
             codeField.characterValidation = TMPro.TMP_InputField.CharacterValidation.Alphanumeric;
             // Upper-cases each typed letter or digit and drops anything else, since this callback
             // replaces the alphanumeric filter, so codes reach Session.Join in capitals whatever
@@ -160,9 +160,9 @@ namespace LorlaRia
             codeField.onValidateInput = (_, _, ch) => ch < 128 && char.IsLetterOrDigit(ch) ? char.ToUpperInvariant(ch) : '\0';
             codeField.onSubmit.AddListener(_ => Go());
 
-            ident = UIKit.Rect(step, "Ident", art, new Vector2(132f, -630f), new Vector2(900f, 330f), art);
+            ident = UIKit.Rect(step, "Ident", TL, new Vector2(132f, -630f), new Vector2(900f, 330f), TL);
             twitchField = UIKit.Input(ident, "canal da Twitch (opcional)", Settings.TwitchChannel,
-                art, Vector2.zero, new Vector2(420f, 56f));
+                TL, Vector2.zero, new Vector2(420f, 56f));
             // Com login da Twitch configurado, o campo do canal vira botão de conectar.
             if (TwitchAuth.Configured)
             {
@@ -172,22 +172,22 @@ namespace LorlaRia
                 twitchBtn = TwitchButton(ident, Vector2.zero, new Vector2(420f, 56f));
             }
             twitchHint = UIKit.Text(ident, "Hint", "", UIKit.Garamond, 21f, UIKit.A(UIKit.Parchment, 0.65f),
-                art, new Vector2(72f, -60f), new Vector2(460f, 28f), TMPro.TextAlignmentOptions.Left, art);
+                TL, new Vector2(72f, -60f), new Vector2(460f, 28f), TMPro.TextAlignmentOptions.Left, TL);
             nameLabel = SmallLabel(ident, "", -100f);
-            nameField = UIKit.Input(ident, "Primo", Settings.PlayerName, art, new Vector2(0f, -128f), new Vector2(420f, 54f));
+            nameField = UIKit.Input(ident, "Primo", Settings.PlayerName, TL, new Vector2(0f, -128f), new Vector2(420f, 54f));
             nameField.onSubmit.AddListener(_ => Go());
             goItem = TitleItem.Make(ident, "COMEÇAR", new Vector2(0f, -208f), 46, main: true, Go);
             // Its x is set later by OpenStep from the width of the go label.
             backItem = TitleItem.Make(ident, "VOLTAR", new Vector2(0f, -214f), 34, main: false, Back);
-            status = UIKit.Text(ident, "Status", "", UIKit.Garamond, 24f, UIKit.Ember, art, new Vector2(0f, -272f),
-                new Vector2(900f, 56f), TMPro.TextAlignmentOptions.TopLeft, art);
+            status = UIKit.Text(ident, "Status", "", UIKit.Garamond, 24f, UIKit.Ember, TL, new Vector2(0f, -272f),
+                new Vector2(900f, 56f), TMPro.TextAlignmentOptions.TopLeft, TL);
             step.gameObject.SetActive(false);
 
             // Shows the error left by the previous session once, then clears it so it does not
             // repeat on the next visit.
             mainStatus = UIKit.Text(mainList, "Status", Session.LastError ?? "", UIKit.Garamond,
-                26f, UIKit.Ember, art, new Vector2(132f, -885f), new Vector2(900f, 70f),
-                TMPro.TextAlignmentOptions.TopLeft, art);
+                26f, UIKit.Ember, TL, new Vector2(132f, -885f), new Vector2(900f, 70f),
+                TMPro.TextAlignmentOptions.TopLeft, TL);
             Session.LastError = null;
 
             // Must run after nameField, nameLabel and twitchHint exist, since it writes to all of
@@ -222,9 +222,9 @@ namespace LorlaRia
         // Chip de seleção: sem moldura, dourado quando escolhido.
         static TMPro.TextMeshProUGUI Chip(Transform parent, string label, Vector2 pos, UnityEngine.Events.UnityAction a)
         {
-            var art = new Vector2(0, 1);
+            var TL = new Vector2(0, 1);
             var t = UIKit.Text(parent, "Chip_" + label, label, UIKit.Fell, 28f, UIKit.Parchment,
-                art, pos, new Vector2(180, 40), TMPro.TextAlignmentOptions.Left, art);
+                TL, pos, new Vector2(180, 40), TMPro.TextAlignmentOptions.Left, TL);
             t.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             t.raycastTarget = true;
             // Shrinks the rect to the measured text width plus 8, so the clickable area matches
@@ -317,8 +317,8 @@ namespace LorlaRia
         Button TwitchButton(Transform parent, Vector2 pos, Vector2 size)
         {
             var left = new Vector2(0f, 0.5f);
-            var art = new Vector2(0f, 1f);
-            var img = UIKit.Img(parent, "Twitch", new Color(0f, 0f, 0f, 0f), art, pos, size, art);
+            var TL = new Vector2(0f, 1f);
+            var img = UIKit.Img(parent, "Twitch", new Color(0f, 0f, 0f, 0f), TL, pos, size, TL);
             img.raycastTarget = true;
             var btn = img.gameObject.AddComponent<Button>();
             var colors = btn.colors;

@@ -283,8 +283,8 @@ namespace LorlaRia
             // Moves 20 m directly away from the nearest living player within 40 m, then snaps to
             // the navmesh within 10 m. With nobody near, the point is its own position.
             Vector3 away = transform.position;
-            var far = NearestAlive(40f);
-            if (far) away += (transform.position - far.transform.position).normalized * 20f;
+            var nearest = NearestAlive(40f);
+            if (nearest) away += (transform.position - nearest.transform.position).normalized * 20f;
             if (NavMesh.SamplePosition(away, out var hit, 10f, NavMesh.AllAreas)) agent.SetDestination(hit.position);
             else Roam(25f);
         }
@@ -479,12 +479,12 @@ namespace LorlaRia
             float sp = new Vector3(smoothVel.x, 0, smoothVel.z).magnitude;
             if (anim)
             {
-                var run = sp > 0.15f;   // locomotion IS the net transform now — no inferred intent
+                var moving = sp > 0.15f;   // locomotion IS the net transform now — no inferred intent
                 anim.SetFloat(MoveSpeed, sp);
                 // Gait thresholds: 0 when still below 0.15, 1 below 2, 2 below 4.2, otherwise 3.
-                anim.SetInteger(Gait, !run ? 0 : (sp < 2f ? 1 : sp < 4.2f ? 2 : 3));
-                anim.SetBool(InputHeld, run);
-                anim.SetBool(Stopped, !run);
+                anim.SetInteger(Gait, !moving ? 0 : (sp < 2f ? 1 : sp < 4.2f ? 2 : 3));
+                anim.SetBool(InputHeld, moving);
+                anim.SetBool(Stopped, !moving);
                 anim.SetBool(Walking, sp < 2f);
                 anim.SetBool(Grounded, true);
                 anim.SetFloat(StrafeZ, 1f); anim.SetFloat(FwdStrafe, 1f);

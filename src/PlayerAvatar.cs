@@ -167,12 +167,12 @@ namespace LorlaRia
             // A tag cuida da própria visibilidade (alcance + config de nomes).
             if (tag)
             {
-                var camT = Camera.main;
-                float d = camT ? Vector3.Distance(camT.transform.position, tag.transform.position) : 99f;
+                var cam = Camera.main;
+                float d = cam ? Vector3.Distance(cam.transform.position, tag.transform.position) : 99f;
                 tag.text = pc.Name;
                 // Hidden when the body is hidden, past 14 m, or when names are off.
                 tag.enabled = visible && d < 14f && Settings.ShowNames;
-                if (camT) tag.transform.rotation = camT.transform.rotation; // billboard
+                if (cam) tag.transform.rotation = cam.transform.rotation; // billboard
                 // Fully faded in at 8 m, gone at 14 m. At 11 m this gives 0.5 times 0.85.
                 tag.alpha = Mathf.InverseLerp(14f, 8f, d) * 0.85f;
             }

@@ -253,12 +253,12 @@ namespace LorlaRia
                 FlashlightOn.Value = !FlashlightOn.Value;
                 Sfx.UI("lanterna_click", .5f);
             }
-            bool sharedLight = Inv != null && Inv.Has(ToolId.LanternaForte) > 0;
+            bool strongLantern = Inv != null && Inv.Has(ToolId.LanternaForte) > 0;
             if (FlashlightOn.Value)
-                battery = Mathf.Max(0, battery - dt * (GameDirector.I ? Progress.BatteryMul(GameDirector.I.Diff.Value) : 1f) / (sharedLight ? 600f : 300f));
-            flashlight.range = sharedLight ? 34f : 24f;
+                battery = Mathf.Max(0, battery - dt * (GameDirector.I ? Progress.BatteryMul(GameDirector.I.Diff.Value) : 1f) / (strongLantern ? 600f : 300f));
+            flashlight.range = strongLantern ? 34f : 24f;
             if (battery <= 0 && FlashlightOn.Value) FlashlightOn.Value = false;
-            float beam = sharedLight ? 26f : 18f;
+            float beam = strongLantern ? 26f : 18f;
             flashlight.intensity = battery < .15f ? (Random.value > .1f ? beam : 2f) : beam;
 
             // interactions

@@ -263,10 +263,10 @@ namespace LorlaRia
                 {
                     // Mãos suficientes: o peso é sustentado e a obra tende a ficar de pé
                     rb.AddForce(-Physics.gravity * rb.mass, ForceMode.Force);
-                    var up = Vector3.Cross(transform.up, Vector3.up);
+                    var tiltAxis = Vector3.Cross(transform.up, Vector3.up);
                     // The torque turns the relic's up axis toward world up, damped by its angular
                     // velocity.
-                    rb.AddTorque((up * 25 - rb.angularVelocity * 4) * rb.mass);
+                    rb.AddTorque((tiltAxis * 25 - rb.angularVelocity * 4) * rb.mass);
                 }
                 foreach (var kv in holders)
                 {

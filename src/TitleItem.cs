@@ -25,10 +25,10 @@ namespace LorlaRia
         public static TitleItem Make(Transform parent, string label, Vector2 pos, float size,
             bool main, UnityAction onClick)
         {
-            var leftPivot = new Vector2(0f, 1f);
+            var TL = new Vector2(0f, 1f);
             var t = UIKit.Text(parent, "Item_" + label, label, UIKit.Fell, size,
-                main ? UIKit.GoldHi : UIKit.Parchment, leftPivot, pos, new Vector2(900f, size * 1.2f),
-                TextAlignmentOptions.Left, leftPivot);
+                main ? UIKit.GoldHi : UIKit.Parchment, TL, pos, new Vector2(900f, size * 1.2f),
+                TextAlignmentOptions.Left, TL);
             t.textWrappingMode = TextWrappingModes.NoWrap;
             t.raycastTarget = true;
 

@@ -121,12 +121,12 @@ namespace LorlaRia
             UIKit.Text(endCard, "Date", "AO VIVO  ·  SÁBADO 31/10", UIKit.Mono, 40, UIKit.Rec,
                 c, new Vector2(0, -160), new Vector2(1600, 60), TextAlignmentOptions.Center).characterSpacing = 12;
             // Pílula da Lantarel Labs
-            var sug = Resources.Load<Texture2D>("UI/lantarellabs");
+            var labsLogo = Resources.Load<Texture2D>("UI/lantarellabs");
             var pill = UIKit.Img(endCard, "Pill", UIKit.Hex("FBFBFA"), new Vector2(.5f, 0), new Vector2(0, 70), new Vector2(520, 180), new Vector2(.5f, 0));
             // The logo height keeps the texture's aspect ratio at 480 px wide. A 1000x500 image
             // gets a height of 240.
-            if (sug) UIKit.Rect(pill.transform, "Logo", c, Vector2.zero, new Vector2(480, 480f * sug.height / sug.width))
-                .gameObject.AddComponent<RawImage>().texture = sug;
+            if (labsLogo) UIKit.Rect(pill.transform, "Logo", c, Vector2.zero, new Vector2(480, 480f * labsLogo.height / labsLogo.width))
+                .gameObject.AddComponent<RawImage>().texture = labsLogo;
             endCard.gameObject.SetActive(false);
         }
 
@@ -241,7 +241,7 @@ namespace LorlaRia
         void Scout()
         {
             var gd = GameDirector.I;
-            var lampXZ = Object.FindObjectsByType<Light>(FindObjectsSortMode.None)
+            var lampPositions = Object.FindObjectsByType<Light>(FindObjectsSortMode.None)
                 .Where(l => l.type == LightType.Point && !l.GetComponentInParent<Monster>()).Select(l => l.transform.position).ToArray();
             spots = new List<Spot>();
             foreach (var sp in gd.monsterSpots.Concat(gd.relicSpots))
@@ -254,8 +254,8 @@ namespace LorlaRia
                     // Sixteen rays are cast 22.5° apart at eye height, and a miss counts as the
                     // full 30 m. The longest clear direction wins, so the player stands with their
                     // back to the nearer walls.
-                    float hit = Physics.Raycast(origin, d, out var ray, 30, Layers.Env, QueryTriggerInteraction.Ignore) ? ray.distance : 30;
-                    if (hit > bestLen) { bestLen = hit; best = d; }
+                    float dist = Physics.Raycast(origin, d, out var hit, 30, Layers.Env, QueryTriggerInteraction.Ignore) ? hit.distance : 30;
+                    if (dist > bestLen) { bestLen = dist; best = d; }
                 }
                 // A spot is skipped with less than 9 m of clear floor in front, or when no wall
                 // was hit within 30 m in its best direction.
@@ -263,7 +263,7 @@ namespace LorlaRia
                 var mid = origin + best * bestLen * .5f;
                 // Only lamps within 8 m of the midpoint of that run of floor count toward how well
                 // lit it is.
-                int lit = lampXZ.Count(l => (l - mid).sqrMagnitude < 8 * 8);
+                int lit = lampPositions.Count(l => (l - mid).sqrMagnitude < 8 * 8);
                 spots.Add(new Spot { pos = sp.position, dir = best, len = bestLen, lights = lit });
             }
             // Lamps count more than open floor, and length is capped at 20 m. Two lamps with 15 m
@@ -419,21 +419,21 @@ namespace LorlaRia
             yield return new WaitForSeconds(2.4f);
 
             // ---- primos ao redor
-            var gc = TakeSpot(12f);
+            var cousinSpot = TakeSpot(12f);
             ShowHud(false);
             // Moving the player behind the carriage keeps his own body out of this third-person
             // shot.
             me.transform.position = gd.carriage.spawns[1].position; // esconde o Caio atrás da carruagem
             // The camera sits up to 11 m down the open floor, always at least 1 m short of the
             // wall that ended it.
-            Vector3 camPos = gc.pos + gc.dir * Mathf.Min(11f, gc.len - 1) + Vector3.up * 1.5f;
-            Detach(camPos, gc.pos + Vector3.up * 1.3f);
-            Vector3 right = Vector3.Cross(Vector3.up, gc.dir).normalized;
+            Vector3 camPos = cousinSpot.pos + cousinSpot.dir * Mathf.Min(11f, cousinSpot.len - 1) + Vector3.up * 1.5f;
+            Detach(camPos, cousinSpot.pos + Vector3.up * 1.3f);
+            Vector3 right = Vector3.Cross(Vector3.up, cousinSpot.dir).normalized;
             var cousins = new[] {
-                Cousin(1, "Mavi", gc.pos + right * .6f, gc.dir),
-                Cousin(0, "Caio", gc.pos - right * .6f - gc.dir * 1.2f, gc.dir),
-                Cousin(3, "Beto", gc.pos + right * .4f - gc.dir * 2.6f, gc.dir),
-                Cousin(4, "Tio Wilson", gc.pos - right * .5f - gc.dir * 3.8f, gc.dir),
+                Cousin(1, "Mavi", cousinSpot.pos + right * .6f, cousinSpot.dir),
+                Cousin(0, "Caio", cousinSpot.pos - right * .6f - cousinSpot.dir * 1.2f, cousinSpot.dir),
+                Cousin(3, "Beto", cousinSpot.pos + right * .4f - cousinSpot.dir * 2.6f, cousinSpot.dir),
+                Cousin(4, "Tio Wilson", cousinSpot.pos - right * .5f - cousinSpot.dir * 3.8f, cousinSpot.dir),
             };
             Caption("Até 4 primos. Voz por proximidade: grite e todo mundo ouve.", 5);
             for (float t = 0; t < 5.5f; t += Time.deltaTime)
@@ -443,7 +443,7 @@ namespace LorlaRia
                 foreach (var c in cousins) { var tag = c.transform.Find("Tag"); if (tag) tag.rotation = cam.transform.rotation; }
                 for (int i = 0; i < cousins.Length; i++)
                 {
-                    cousins[i].transform.position += gc.dir * 1.4f * Time.deltaTime;
+                    cousins[i].transform.position += cousinSpot.dir * 1.4f * Time.deltaTime;
                     cousins[i].GetComponent<PlayerController>().head.localRotation =
                         Quaternion.Euler(6 + Mathf.Sin(t * 1.3f + i) * 6, Mathf.Sin(t * .8f + i * 2) * 25, 0);
                 }

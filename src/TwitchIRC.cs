@@ -30,10 +30,10 @@ namespace LorlaRia
         {
             // Step one of the device flow asks for a user code; the token endpoint below must be
             // sent the same client id and scopes.
-            var (code, tok) = await Post("https://id.twitch.tv/oauth2/device",
+            var (status, json) = await Post("https://id.twitch.tv/oauth2/device",
                 "client_id=" + Cfg.TwitchClientId + "&scopes=" + Uri.EscapeDataString(Scopes));
-            if (code != 200) { Debug.LogWarning("Twitch device: " + tok); return false; }
-            var dev = JsonUtility.FromJson<DeviceResp>(tok);
+            if (status != 200) { Debug.LogWarning("Twitch device: " + json); return false; }
+            var dev = JsonUtility.FromJson<DeviceResp>(json);
             onCode?.Invoke(dev.user_code, dev.verification_uri);
             Application.OpenURL(dev.verification_uri);
 
