@@ -1129,7 +1129,7 @@ namespace LorlaRia
             // The client picks up this relic by its title at the crypt door. It is placed a little
             // to one side and lifted 0.5 m so it drops onto the floor.
             var testRelic = gd.SpawnRelic(small,
-                NavPoint(Catacombs.I.CryptDoor + Quaternion.Euler(0, 270, 0) * Vector3.right * 1.3f, 3f) + Vector3.up * 0.5f,
+                NavPoint(Catacombs.I.CryptDoor + Quaternion.Euler(0, Catacombs.CryptYaw, 0) * Vector3.right * 1.3f, 3f) + Vector3.up * 0.5f,
                 Quaternion.identity);
             testRelic.NameVar.Value = "Relíquia de Teste";
             // Marks where it came from; the catacomb carry is counted by CatDelivered.
